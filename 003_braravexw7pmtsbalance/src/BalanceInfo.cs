@@ -178,6 +178,7 @@ namespace braravex.w7p.mtsbalance
             {
                 this._Limit = value;
                 InvokePropertyChanged("Limit");
+                InvokePropertyChanged("LimitAsString");
             }
         }
 

@@ -2,7 +2,6 @@ using System;
 using System.Net;
 using System.Xml.Linq;
 using System.IO;
-using HubTile = Microsoft.Phone.Info;
 using System.IO.IsolatedStorage;
 
 namespace braravex.w7p.mtsbalance

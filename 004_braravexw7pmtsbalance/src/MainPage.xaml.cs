@@ -2,7 +2,6 @@ using System;
 using System.ComponentModel;
 using System.Linq;
 using System.Windows;
-using System.Windows.Ink;
 using System.Windows.Input;
 using System.Windows.Media.Animation;
 using System.Windows.Navigation;
@@ -35,9 +34,8 @@ namespace braravex.w7p.mtsbalance
 
         private void rectReload_Tap(object sender, System.Windows.Input.GestureEventArgs e)
         {
-            // The check is strictly greater than, so a refresh is blocked only once the counter
-            // has gone past TrialCount.
-            if (App.ViewModel.IsTrial && App.ViewModel.TrialCounter > ApplicationSettings.TrialCount)
+            // A refresh is blocked once TrialCount refreshes have been made, as the message says.
+            if (App.ViewModel.IsTrial && App.ViewModel.TrialCounter >= ApplicationSettings.TrialCount)
             {
                 MessageBoxResult mbr = MessageBox.Show("Демо версия приложения обновляет информацию только 7 раз. Если Вам понравилось это приложение, приобретите полную версию.", "Окончание демо", MessageBoxButton.OKCancel);
                 if (mbr == MessageBoxResult.OK)

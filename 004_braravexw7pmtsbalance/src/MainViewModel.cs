@@ -6,7 +6,6 @@ using System.IO.IsolatedStorage;
 using braravex.w7p.mtsbalance.resources;
 using System.Windows;
 using System.Collections.ObjectModel;
-using lib.braravex.Paranoid;
 using System.Net.NetworkInformation;
 using braravex.w7p.mtsbalance.classes.common;
 using Microsoft.Phone.Shell;

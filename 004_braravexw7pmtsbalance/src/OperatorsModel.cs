@@ -103,9 +103,8 @@ namespace braravex.w7p.mtsbalance
                                       },
                               };
 
-            // Megafon has eight regions (0-7). Its region 6 also passes the 9-digit check in
-            // PhoneSettingsPage, because the picker test looks only at the region index. The save
-            // check, by contrast, applies the 9-digit rule only to operator 0.
+            // Megafon has eight regions (0-7). The 9-digit rule of region 6 applies to operator 0
+            // only, so Megafon's region 6 keeps 10-digit numbers.
             megafon.Regions = new List<Region>
                                   {
                                       new Region

@@ -243,9 +243,8 @@ namespace braravex.w7p.mtsbalance
 
         private void lpRegion_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
-            // Index 6 means 9-digit numbers. This mirrors the Save check but ignores the operator,
-            // so the hint and max length can differ from what Save enforces.
-            if(lpRegion.SelectedIndex == 6)
+            // Only MTS's region 6 (Belarus) has 9-digit numbers, as the Save check says.
+            if(lpOperator.SelectedIndex == 0 && lpRegion.SelectedIndex == 6)
             {
                 tbPhoneNumber.Text = "Номер телефона (9 цифр)";
                 txtPhoneNumber.MaxLength = 9;

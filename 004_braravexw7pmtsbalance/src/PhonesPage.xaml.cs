@@ -49,6 +49,11 @@ namespace braravex.w7p.mtsbalance
             App.ViewModel.AppTileUpdater.RegenerateTiles(App.ViewModel.MainBalanceInfo);
         }
 
+        private void btnMakeMain_Click(object sender, RoutedEventArgs e)
+        {
+            SwitchMainPhone(App.ViewModel.MainBalanceInfo, (BalanceInfo)((FrameworkElement)sender).DataContext);
+        }
+
         private void ApplicationBarAddButton_Click(object sender, EventArgs e)
         {
             // The trial allows exactly one stored number; any further add goes to the store prompt

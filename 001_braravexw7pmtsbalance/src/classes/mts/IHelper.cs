@@ -8,6 +8,7 @@ using System.IO.IsolatedStorage;
 using System.Globalization;
 using braravex.w7p.mtsbalance.classes.common;
 using System.IO;
+using System.Net;
 
 namespace braravex.w7p.mtsbalance.classes.mts
 {
@@ -63,7 +64,7 @@ namespace braravex.w7p.mtsbalance.classes.mts
                     case 3:
                         return "ihelper.ug.mts.ru/selfcarepda";
                     case 4:
-                        return "ip.nw.mts.ru/selfcarepda";
+                        return "ip.sib.mts.ru/selfcarepda";
                     case 5:
                         return "ihelper.primorye.mts.ru/selfcarepda";
                     default:
@@ -440,13 +441,13 @@ namespace braravex.w7p.mtsbalance.classes.mts
 
         private static string ExpireDateExtractor(string expire)
         {
-            // Takes the first dotted d.d.d text and parses it with the current culture. Text that
+            // Takes the first dotted d.d.d text and parses it as the portal's ru-RU date. Text that
             // matches but is not a valid date makes DateTime.Parse throw.
             Regex regex = new Regex(@"(\d*\.\d*\.\d*)");
             Match match = regex.Match(expire);
             if (match.Success)
             {
-                return DateTime.Parse(match.Value).ToShortDateString();
+                return DateTime.Parse(match.Value, new CultureInfo("ru-RU")).ToShortDateString();
             }
 
             return string.Empty;

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Net;
 using braravex.w7p.mtsbalance.classes.common;
 namespace braravex.w7p.mtsbalance.classes.mts
 {

@@ -87,7 +87,7 @@ namespace braravex.w7p.mtsbalance.classes.beeline
 
             // Single throws when there is no balance counter or more than one, and then
             // OnUpdateComplete is never called for this run.
-            int main_balance = counters.Single(c => c.CounterType == CounterTypeEnum.ctnBalance).CurrentValue;
+            int main_balance = counters.Single(c => c.CounterType == CounterTypeEnum.Balance).CurrentValue;
 
             OnUpdateComplete(new WebStepsResultArgs(bi, false, string.Empty, string.Empty)
             {
@@ -110,7 +110,7 @@ namespace braravex.w7p.mtsbalance.classes.beeline
 
             // Only the balance is read for postpaid, so the list always has exactly this one
             // counter.
-            counters.Add(new Counter() { Code = "balance", CounterType = CounterTypeEnum.ctnBalance, CurrentValue = amount, Refreshed = true });
+            counters.Add(new Counter() { Code = "balance", CounterType = CounterTypeEnum.Balance, CurrentValue = amount, Refreshed = true });
 
             int main_balance = amount;
 

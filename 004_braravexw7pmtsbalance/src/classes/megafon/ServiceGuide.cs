@@ -5,7 +5,6 @@ using HtmlAgilityPack;
 using System.Text.RegularExpressions;
 using System.Xml.Linq;
 using System.Windows;
-using braravex.w7p.mtsbalance.resources;
 using System.Windows.Controls;
 using System.Globalization;
 using GalroLin.Lib.HapHelper;
@@ -51,8 +50,8 @@ namespace braravex.w7p.mtsbalance.classes.megafon
         }
 
         /// <summary>
-        /// SelectNodes returns null when the discounts grid is missing. BuildRaw and the loop below
-        /// would then throw, so content must contain that grid.
+        /// SelectNodes yields no nodes when the discounts grid is missing; raw is then empty and no
+        /// counters are returned.
         /// </summary>
         internal static List<Counter> ExtractCounters(string content, ref string raw)
         {
@@ -61,7 +60,7 @@ namespace braravex.w7p.mtsbalance.classes.megafon
             doc.LoadHtml(content);
 
             // raw receives a text dump of the matched nodes, kept apart from the parsed counters.
-            var nodes = doc.DocumentNode.SelectNodes("//div[@id=\"grid-header-inner-cont-DISCOUNTS\"]/../../div/table/tbody");
+            var nodes = new HtmlAbstractor(doc.DocumentNode).SelectNodes("//div[@id=\"grid-header-inner-cont-DISCOUNTS\"]/../../div/table/tbody");
 
             raw = BuildRaw(nodes);
 
@@ -110,22 +109,22 @@ namespace braravex.w7p.mtsbalance.classes.megafon
                                         var sss = childChildNode.Value.Trim().ToLowerInvariant();
 
                                         if ((sss.Contains("sm") | sss.Contains("смс")))
-                                            c.CounterType = CounterTypeEnum.SM;
+                                            c.CounterType = CounterTypeEnum.SMS;
                                         else if (sss.Contains("интернет"))
-                                            c.CounterType = CounterTypeEnum.Metteg;
+                                            c.CounterType = CounterTypeEnum.Data;
                                         else if ((sss.Contains("mms")) || sss.Contains("ммс"))
                                             c.CounterType = CounterTypeEnum.MMS;
                                         else if (sss.Contains("связь") | sss.Contains("минут"))
                                             c.CounterType = CounterTypeEnum.Minutes;
                                         else
-                                            c.CounterType = CounterTypeEnum.NoneCounter;
+                                            c.CounterType = CounterTypeEnum.Unknown;
                                         break;
                                     }
                                 case 3:
                                     {
                                         var re2 = childChildNode.Value;
                                         c.CurrentValue = GetCounterValue(re2);
-                                        if (c.CounterType == CounterTypeEnum.Metteg)
+                                        if (c.CounterType == CounterTypeEnum.Data)
                                             c.CurrentValue = c.CurrentValue / 1024;
                                         break;
                                     }
@@ -190,7 +189,7 @@ namespace braravex.w7p.mtsbalance.classes.megafon
 
             // The last matching cell wins. The leading run of digits, signs, dots and commas is
             // parsed and the fraction is truncated. For example, "-12,75 руб" gives -12.
-            var nodes = doc.DocumentNode.SelectNodes("//div[.=\"Баланс:\"]/../../td[3]");
+            var nodes = new HtmlAbstractor(doc.DocumentNode).SelectNodes("//div[.=\"Баланс:\"]/../../td[3]");
 
             string balance = string.Empty;
             foreach (var node in nodes)
@@ -213,7 +212,7 @@ namespace braravex.w7p.mtsbalance.classes.megafon
             var doc = new HtmlDocument();
             doc.LoadHtml(content);
 
-            var nodes = doc.DocumentNode.SelectNodes("//div[.=\"Кредитный лимит:\"]/../../td[3]");
+            var nodes = new HtmlAbstractor(doc.DocumentNode).SelectNodes("//div[.=\"Кредитный лимит:\"]/../../td[3]");
 
             string balance = string.Empty;
             foreach (var node in nodes)

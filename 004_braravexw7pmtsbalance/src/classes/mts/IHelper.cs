@@ -53,7 +53,7 @@ namespace braravex.w7p.mtsbalance.classes.mts
                     case 3:
                         return "ihelper.ug.mts.ru/selfcarepda";
                     case 4:
-                        return "ip.nw.mts.ru/selfcarepda";
+                        return "ip.sib.mts.ru/selfcarepda";
                     case 5:
                         return "ihelper.primorye.mts.ru/selfcarepda";
                     default:
@@ -212,25 +212,25 @@ namespace braravex.w7p.mtsbalance.classes.mts
                         switch (type.Attribute("type").Value)
                         {
                             case "minutes":
-                                ct = CounterTypeEnum.minutes;
+                                ct = CounterTypeEnum.Minutes;
                                 break;
                             case "sms":
-                                ct = CounterTypeEnum.sms;
+                                ct = CounterTypeEnum.SMS;
                                 break;
                             case "mms":
-                                ct = CounterTypeEnum.mms;
+                                ct = CounterTypeEnum.MMS;
                                 break;
                             case "data":
-                                ct = CounterTypeEnum.data;
+                                ct = CounterTypeEnum.Data;
                                 break;
                             case "service":
-                                ct = CounterTypeEnum.service;
+                                ct = CounterTypeEnum.Service;
                                 break;
                             case "money":
-                                ct = CounterTypeEnum.money;
+                                ct = CounterTypeEnum.Money;
                                 break;
                             default:
-                                ct = CounterTypeEnum.unknown;
+                                ct = CounterTypeEnum.Unknown;
                                 break;
                         }
                         c.Code = type.Attribute("code").Value;

@@ -90,7 +90,7 @@ namespace braravex.w7p.mtsbalance.classes.mts
                 int limit = IHelper.ExtractLimit(content);
                 // The balance is also added as a counter with the fixed code "balance", so it can
                 // be selected and shown like the other counters.
-                counters.Add(new Counter() { Code = "balance", CounterType = CounterTypeEnum.balance, CurrentValue = balanceValue, Refreshed = true });
+                counters.Add(new Counter() { Code = "balance", CounterType = CounterTypeEnum.Balance, CurrentValue = balanceValue, Refreshed = true });
 
                 // The extractor's isWarning flag is passed here as IsWarning, even though the
                 // local variable is named counterscountisvalid.

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Net;
 using braravex.w7p.mtsbalance.classes.common;
 
 namespace braravex.w7p.mtsbalance.classes.mts
@@ -88,8 +89,9 @@ namespace braravex.w7p.mtsbalance.classes.mts
             int balance = IHelper.ExtractBalance(content);
             string tarif_plan = IHelper.ExtractTarifPlan(content);
             int limit = IHelper.ExtractLimit(content);
-            // The balance is also added as a Money counter, so it travels with the usage counters.
-            counters.Add(new Counter { Code = "balance", CounterType = CounterTypeEnum.Money, CurrentValue = balance, Refreshed = true }); ;
+            // The balance is also added as a Balance counter, as the other updaters do, so it travels
+            // with the usage counters.
+            counters.Add(new Counter { Code = "balance", CounterType = CounterTypeEnum.Balance, CurrentValue = balance, Refreshed = true }); ;
             this.OnUpdateComplete(new WebStepsResultArgs(bi, false, string.Empty, string.Empty) { Counters = counters, Balance = balance, Limit = limit, IsWarning = isWarning, TarifPlan = tarif_plan });
         }
     
