@@ -28,7 +28,6 @@ namespace Phone
 {
     public class PhoneDevice
     {
-        static Uri startedPortals;
         readonly List<string> shown = new List<string>();
         object startPage;
         string note, agentAssembly, agentType;
@@ -42,11 +41,13 @@ namespace Phone
         /// <summary>True once the app has been left (Back with nothing behind), crashed or quit.</summary>
         public bool Closed { get { return closed; } }
 
-        /// <summary>Routes the operators' hosts to the portals (given, PORTALS_URL, else started here), starts the app.</summary>
+        /// <summary>Routes the operators' hosts to the portals (given, PORTALS_URL, else started here on the shipped accounts), starts the app.</summary>
         public string Start(Uri portals = null)
         {
             var env = Environment.GetEnvironmentVariable("PORTALS_URL");
-            portals = portals ?? (env != null ? new Uri(env) : startedPortals ?? (startedPortals = PortalServer.Start(PortalServer.DefaultDataFile)));
+            if (portals == null && env == null)
+                PortalServer.Stop();
+            portals = portals ?? (env != null ? new Uri(env) : PortalServer.Start(PortalServer.DefaultDataFile));
             PortalServer.Route(portals);
             var manifest = XDocument.Load(typeof(App).Assembly.GetManifestResourceStream("WMAppManifest.xml"));
             var home = (string)manifest.Descendants("DefaultTask").First().Attribute("NavigationPage");
@@ -248,6 +249,8 @@ namespace Phone
                 Launchers.Opened.Clear();
             using (var store = IsolatedStorageFile.GetUserStoreForApplication())
                 store.Remove();
+            using (var store = IsolatedStorageFile.GetUserStoreForApplication())
+                store.CreateDirectory("Shared/ShellContent");
         }
 
         PhoneApplicationPage Page { get { return PhoneApplicationFrame.Root?.Content as PhoneApplicationPage; } }
@@ -443,7 +446,7 @@ namespace Phone
             if (e is ListPicker)
             {
                 var p = (ListPicker)e;
-                return kind + p.Header + " = " + p.SelectedItem + " (" + string.Join(" | ", p.Items.Select((i, k) => (k + 1) + " " + i)) + ")";
+                return kind + (p.Header != null ? p.Header + " = " : string.Empty) + p.SelectedItem + " (" + string.Join(" | ", p.Items.Select((i, k) => (k + 1) + " " + i)) + ")";
             }
             if (e is Pivot)
                 return kind + "item " + (((Pivot)e).SelectedIndex + 1) + " of " + ((Pivot)e).Items.Count;

@@ -18,7 +18,7 @@ namespace Portals
     {
         // The hosts the app's code names, by region number (IHelper, ServiceGuide, PersonalCab).
         static readonly string[] MtsHosts = { "ihelper.mts.ru", "ihelper.nw.mts.ru", "ihelper.nnov.mts.ru", "ihelper.ug.mts.ru", "ihelper.sib.mts.ru", "ihelper.primorye.mts.ru", "ihelper.mts.by" };
-        static readonly string[] MtsPdaHosts = { "ip.mts.ru", "ip.nw.mts.ru", "ip.nnov.mts.ru", "ihelper.ug.mts.ru", "ip.nw.mts.ru", "ihelper.primorye.mts.ru" };
+        static readonly string[] MtsPdaHosts = { "ip.mts.ru", "ip.nw.mts.ru", "ip.nnov.mts.ru", "ihelper.ug.mts.ru", "ip.sib.mts.ru", "ihelper.primorye.mts.ru" };
         static readonly string[] MegafonHosts = { "moscowsg.megafon.ru", "szfsg.megafon.ru", "kavkazsg.megafon.ru", "volgasg.megafon.ru", "sg.megafonural.ru", "centersg.megafon.ru", "sibsg.megafon.ru", "dvsg.megafon.ru" };
         static readonly string[] BeelineHosts = { "uslugi.beeline.ru" };
         const string FilesHost = "files.example";

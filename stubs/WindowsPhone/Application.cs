@@ -49,7 +49,7 @@ namespace System.Windows
             {
                 var s = a?.GetManifestResourceStream(path);
                 if (s != null)
-                    return new StreamResourceInfo(s, null);
+                    return new StreamResourceInfo(s);
             }
             return null;
         }
@@ -137,9 +137,8 @@ namespace System.Windows.Resources
 {
     public class StreamResourceInfo
     {
-        public StreamResourceInfo(Stream stream, string contentType) { Stream = stream; ContentType = contentType; }
+        public StreamResourceInfo(Stream stream) { Stream = stream; }
         public Stream Stream { get; private set; }
-        public string ContentType { get; private set; }
     }
 }
 

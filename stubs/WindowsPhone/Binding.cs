@@ -19,7 +19,6 @@ namespace System.Windows.Data
     public enum BindingMode
     {
         OneWay = 1,
-        OneTime = 2,
         TwoWay = 3
     }
 

@@ -164,12 +164,7 @@ namespace System.Windows.Controls
 
     public delegate void SelectionChangedEventHandler(object sender, SelectionChangedEventArgs e);
 
-    public class SelectionChangedEventArgs : RoutedEventArgs
-    {
-        public SelectionChangedEventArgs(IList removedItems, IList addedItems) { RemovedItems = removedItems; AddedItems = addedItems; }
-        public IList AddedItems { get; private set; }
-        public IList RemovedItems { get; private set; }
-    }
+    public class SelectionChangedEventArgs : RoutedEventArgs { }
 
     public class Selector : ItemsControl
     {
@@ -220,7 +215,7 @@ namespace System.Windows.Controls
             }
             finally { selecting = false; }
             if (moved)
-                SelectionChanged?.Invoke(this, new SelectionChangedEventArgs(old == null ? new object[0] : new[] { old }, item == null ? new object[0] : new[] { item }));
+                SelectionChanged?.Invoke(this, new SelectionChangedEventArgs { OriginalSource = this });
         }
     }
 
@@ -238,9 +233,7 @@ namespace System.Windows.Input
 
     public enum Key
     {
-        None = 0,
-        Enter = 3,
-        Unknown = 255
+        Enter = 3
     }
 
     public class KeyEventArgs : RoutedEventArgs

@@ -137,6 +137,5 @@ namespace System.Windows.Media.Animation
     public class Storyboard : DependencyObject
     {
         public void Begin() { }
-        public void Stop() { }
     }
 }

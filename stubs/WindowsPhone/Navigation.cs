@@ -17,9 +17,7 @@ namespace System.Windows.Navigation
     public enum NavigationMode
     {
         New,
-        Back,
-        Forward,
-        Refresh
+        Back
     }
 
     public class NavigationEventArgs : EventArgs
@@ -42,7 +40,7 @@ namespace System.Windows.Navigation
 
     public class JournalEntry
     {
-        public Uri Source { get; internal set; }
+        internal Uri Source;
         internal Microsoft.Phone.Controls.PhoneApplicationPage Page;
     }
 
@@ -69,9 +67,7 @@ namespace System.Windows.Controls
         public NavigationService NavigationService { get; internal set; }
         public NavigationContext NavigationContext { get; internal set; }
         protected virtual void OnNavigatedTo(NavigationEventArgs e) { }
-        protected virtual void OnNavigatedFrom(NavigationEventArgs e) { }
         internal void NavigatedTo(NavigationEventArgs e) { OnNavigatedTo(e); }
-        internal void NavigatedFrom(NavigationEventArgs e) { OnNavigatedFrom(e); }
     }
 }
 
@@ -168,12 +164,8 @@ namespace Microsoft.Phone.Controls
                 if (page == null)
                     page = CreatePage(parts[0]);
                 var args = new NavigationEventArgs(page, uri, mode);
-                if (old != null)
-                {
-                    old.NavigatedFrom(args);
-                    if (mode == NavigationMode.New)
-                        back.Add(new JournalEntry { Source = current, Page = old });
-                }
+                if (old != null && mode == NavigationMode.New)
+                    back.Add(new JournalEntry { Source = current, Page = old });
                 if (mode == NavigationMode.New)
                     page.NavigationContext = new NavigationContext { QueryString = ParseQuery(parts.Length > 1 ? parts[1] : string.Empty) };
                 page.NavigationService = new NavigationService(this);

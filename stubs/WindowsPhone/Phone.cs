@@ -77,7 +77,6 @@ namespace Microsoft.Phone.Shell
     public class ApplicationBarIconButton
     {
         public string Text { get; set; }
-        public Uri IconUri { get; set; }
         public event EventHandler Click;
         internal void RaiseClick() { Click?.Invoke(this, EventArgs.Empty); }
     }
@@ -100,7 +99,6 @@ namespace Microsoft.Phone.Shell
         public Uri BackBackgroundImage { get; set; }
         public string BackContent { get; set; }
         public string BackTitle { get; set; }
-        public int? Count { get; set; }
     }
 
     public class ShellTile
@@ -112,7 +110,6 @@ namespace Microsoft.Phone.Shell
         internal ShellTile() { }
 
         public static IEnumerable<ShellTile> ActiveTiles { get { return Tiles; } }
-        public Uri NavigationUri { get { return new Uri("/", UriKind.Relative); } }
 
         public void Update(ShellTileData data)
         {
@@ -122,7 +119,6 @@ namespace Microsoft.Phone.Shell
             Data.BackBackgroundImage = d.BackBackgroundImage ?? Data.BackBackgroundImage;
             Data.BackContent = d.BackContent ?? Data.BackContent;
             Data.BackTitle = d.BackTitle ?? Data.BackTitle;
-            Data.Count = d.Count ?? Data.Count;
         }
     }
 }
@@ -202,8 +198,7 @@ namespace Microsoft.Phone.Tasks
 
     public enum MarketplaceContentType
     {
-        Applications = 1,
-        Music = 2
+        Applications = 1
     }
 
     public class MarketplaceDetailTask
@@ -237,8 +232,6 @@ namespace Microsoft.Phone.Net.NetworkInformation
 {
     public enum NetworkInterfaceType
     {
-        None = 0,
-        Ethernet = 6,
         Wireless80211 = 71,
         MobileBroadbandGsm = 145
     }
