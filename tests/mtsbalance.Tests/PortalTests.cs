@@ -68,6 +68,12 @@ namespace mtsbalance.Tests
             return r.Counters.Single(c => c.Code == code);
         }
 
+        static bool MyCountersFileExists(string phone)
+        {
+            using (var store = IsolatedStorageFile.GetUserStoreForApplication())
+                return store.FileExists(string.Format(ApplicationSettings.MyCountersFilePath, phone));
+        }
+
         static string Date(int y, int m, int d)
         {
             return new DateTime(y, m, d).ToShortDateString();
@@ -87,6 +93,7 @@ namespace mtsbalance.Tests
             Assert.True(C(r, "spent").Accumulate);
             Assert.True(C(r, "bonus").Collect);
             Assert.Equal((123, CounterTypeEnum.Balance), (C(r, "balance").CurrentValue, C(r, "balance").CounterType));
+            Assert.True(MyCountersFileExists("9161234567"));
 
             // The portal answers from its data file as it is now.
             File.WriteAllText(data, File.ReadAllText(data).Replace("balance=\"123.45\"", "balance=\"99.10\""));
@@ -190,6 +197,7 @@ namespace mtsbalance.Tests
             Assert.True(r.IsWarning);
             Assert.Equal(20, C(r, "min").CurrentValue);
             Assert.Contains("Остаток пакета видео", bi.RawValues);
+            Assert.False(MyCountersFileExists("9160000003"));
         }
 
         [Fact]
