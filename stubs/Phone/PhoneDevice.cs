@@ -288,7 +288,9 @@ namespace Phone
             var clock = Stopwatch.StartNew();
             while (clock.Elapsed.TotalSeconds < 60)
             {
-                if (Dispatcher.Ui.IsIdle(300) && HttpWatch.Quiet(300))
+                // A response is parsed on a pool thread before the next request of its chain starts, so
+                // the phone waits longer after HTTP activity than after UI work alone.
+                if (Dispatcher.Ui.IsIdle(300) && HttpWatch.Quiet(1500) && ThreadPool.PendingWorkItemCount == 0)
                     return;
                 Thread.Sleep(25);
             }
