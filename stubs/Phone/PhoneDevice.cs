@@ -281,15 +281,13 @@ namespace Phone
             return OnUi(Screen);
         }
 
-        /// <summary>Idle: nothing queued or running on the UI thread (but a waiting message box), no HTTP request under way,
-        /// and both quiet for 300 ms (so a chain of requests and their results counts as one piece of work).</summary>
+        /// <summary>Idle: nothing queued or running on the UI thread (but a waiting message box) for 300 ms, and no HTTP
+        /// request under way or pool work queued for 1.5 s (so a chain of requests and their results counts as one piece of work).</summary>
         static void WaitIdle()
         {
             var clock = Stopwatch.StartNew();
             while (clock.Elapsed.TotalSeconds < 60)
             {
-                // A response is parsed on a pool thread before the next request of its chain starts, so
-                // the phone waits longer after HTTP activity than after UI work alone.
                 if (Dispatcher.Ui.IsIdle(300) && HttpWatch.Quiet(1500) && ThreadPool.PendingWorkItemCount == 0)
                     return;
                 Thread.Sleep(25);
