@@ -393,8 +393,6 @@ namespace Phone
                 ((Button)e).RaiseClick();
             else if (e is ToggleButton)
                 ((ToggleButton)e).IsChecked = ((ToggleButton)e).IsChecked != true;
-            else if (e is ToggleSwitch)
-                ((ToggleSwitch)e).IsChecked = ((ToggleSwitch)e).IsChecked != true;
             e.RaiseTap();
         }
 
@@ -436,13 +434,13 @@ namespace Phone
                 return kind + "\"" + new string('*', (((PasswordBox)e).Password ?? string.Empty).Length) + "\"";
             if (e is Button)
                 return kind + "[" + ((Button)e).Content + "]";
-            if (e is ToggleButton)
-                return kind + "[" + (((ToggleButton)e).IsChecked == true ? "x" : " ") + "] " + ((ToggleButton)e).Content;
             if (e is ToggleSwitch)
             {
                 var s = (ToggleSwitch)e;
                 return kind + s.Header + ": " + s.Content + " [" + (s.IsChecked == true ? "on" : "off") + "]";
             }
+            if (e is ToggleButton)
+                return kind + "[" + (((ToggleButton)e).IsChecked == true ? "x" : " ") + "] " + ((ToggleButton)e).Content;
             if (e is ListPicker)
             {
                 var p = (ListPicker)e;

@@ -41,9 +41,7 @@ namespace System.Windows
         /// <summary>Reads a file the app ships: the app assembly's manifest resource named by the path.</summary>
         public static StreamResourceInfo GetResourceStream(Uri uriResource)
         {
-            var path = uriResource.OriginalString;
-            int c = path.IndexOf(";component/");
-            path = c >= 0 ? path.Substring(c + 11) : path.TrimStart('/');
+            var path = XamlLoader.ResourcePath(uriResource);
             var first = Current?.GetType().Assembly;
             foreach (var a in new[] { first }.Concat(AppDomain.CurrentDomain.GetAssemblies()))
             {

@@ -26,10 +26,6 @@ namespace System.Windows.Controls
         internal override IEnumerable<FrameworkElement> LogicalChildren { get { if (Content is FrameworkElement) yield return (FrameworkElement)Content; } }
     }
 
-    public class UserControl : ContentControl
-    {
-    }
-
     public class UIElementCollection : Collection<UIElement>
     {
         readonly FrameworkElement owner;
@@ -85,8 +81,6 @@ namespace System.Windows.Controls
         public event RoutedEventHandler Click;
         internal void RaiseClick() { Click?.Invoke(this, new RoutedEventArgs { OriginalSource = this }); }
     }
-
-    public class HyperlinkButton : Button { }
 
     public class ToggleButton : ContentControl
     {

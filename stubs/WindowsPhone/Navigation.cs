@@ -62,7 +62,7 @@ namespace System.Windows.Navigation
 
 namespace System.Windows.Controls
 {
-    public class Page : UserControl
+    public class Page : ContentControl
     {
         public NavigationService NavigationService { get; internal set; }
         public NavigationContext NavigationContext { get; internal set; }

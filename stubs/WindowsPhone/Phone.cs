@@ -20,17 +20,10 @@ namespace Microsoft.Phone.Controls
         internal override bool AlwaysSelects { get { return true; } }
     }
 
-    public class ToggleSwitch : ContentControl
+    /// <summary>The toolkit's switch: a toggle button with a header.</summary>
+    public class ToggleSwitch : ToggleButton
     {
-        public static readonly DependencyProperty IsCheckedProperty = DependencyProperty.Register<ToggleSwitch>("IsChecked", typeof(bool?), (t, o, n) =>
-        {
-            var e = new RoutedEventArgs { OriginalSource = t };
-            if (n as bool? == true) t.Checked?.Invoke(t, e); else t.Unchecked?.Invoke(t, e);
-        }, false);
-        public bool? IsChecked { get { return (bool?)GetValue(IsCheckedProperty); } set { SetValue(IsCheckedProperty, value); } }
         public object Header { get; set; }
-        public event EventHandler<RoutedEventArgs> Checked;
-        public event EventHandler<RoutedEventArgs> Unchecked;
     }
 }
 

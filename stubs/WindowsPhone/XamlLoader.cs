@@ -30,11 +30,17 @@ namespace System.Windows
             public readonly List<Tuple<FrameworkElement, DependencyProperty, Binding>> Bindings = new List<Tuple<FrameworkElement, DependencyProperty, Binding>>();
         }
 
-        internal static void LoadComponent(object component, Uri uri)
+        /// <summary>The manifest resource name of "/assembly;component/path" or of a plain relative path.</summary>
+        internal static string ResourcePath(Uri uri)
         {
             var path = uri.OriginalString;
             int c = path.IndexOf(";component/");
-            path = c >= 0 ? path.Substring(c + 11) : path.TrimStart('/');
+            return c >= 0 ? path.Substring(c + 11) : path.TrimStart('/');
+        }
+
+        internal static void LoadComponent(object component, Uri uri)
+        {
+            var path = ResourcePath(uri);
             XElement root;
             using (var s = component.GetType().Assembly.GetManifestResourceStream(path))
             {
