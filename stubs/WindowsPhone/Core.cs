@@ -1,6 +1,6 @@
 // Stand-in for Silverlight's System.Windows core (System.Windows.dll on Windows Phone 7.1): dependency objects and
 // properties with change notification, UIElement/FrameworkElement (DataContext, names, bindings, Tap/KeyUp/Loaded),
-// RoutedEventArgs, Visibility, Size, FontWeights and ResourceDictionary.
+// RoutedEventArgs, Visibility, Size, Duration, FontWeights and ResourceDictionary.
 using System;
 using System.Collections.Generic;
 using System.Windows.Data;
@@ -191,6 +191,12 @@ namespace System.Windows
         public Size(double width, double height) : this() { Width = width; Height = height; }
         public double Width { get; set; }
         public double Height { get; set; }
+    }
+
+    public struct Duration
+    {
+        public Duration(TimeSpan timeSpan) : this() { TimeSpan = timeSpan; }
+        public TimeSpan TimeSpan { get; private set; }
     }
 
     public struct FontWeight

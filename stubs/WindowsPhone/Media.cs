@@ -133,9 +133,33 @@ namespace System.Windows.Media.Imaging
 
 namespace System.Windows.Media.Animation
 {
-    /// <summary>The views' storyboards hold no animations, so beginning one changes nothing.</summary>
+    /// <summary>Beginning one sets each animation's target property (found by name in the storyboard's page) to its To
+    /// value at once: no timing, the renderer is not rebuilt.</summary>
     public class Storyboard : DependencyObject
     {
-        public void Begin() { }
+        internal static readonly DependencyProperty TargetNameProperty = DependencyProperty.Register<Storyboard>("TargetName", typeof(string));
+        internal static readonly DependencyProperty TargetPropertyProperty = DependencyProperty.Register<Storyboard>("TargetProperty", typeof(string));
+        internal Dictionary<string, object> names;
+
+        public Storyboard() { Children = new List<DoubleAnimation>(); }
+        public List<DoubleAnimation> Children { get; private set; }
+
+        public static void SetTargetName(DependencyObject element, string name) { element.SetValue(TargetNameProperty, name); }
+        public static void SetTargetProperty(DependencyObject element, string path) { element.SetValue(TargetPropertyProperty, path); }
+
+        public void Begin()
+        {
+            foreach (var animation in Children)
+            {
+                var target = names[(string)animation.GetValue(TargetNameProperty)];
+                target.GetType().GetProperty((string)animation.GetValue(TargetPropertyProperty)).SetValue(target, animation.To);
+            }
+        }
+    }
+
+    public class DoubleAnimation : DependencyObject
+    {
+        public double? To { get; set; }
+        public Duration Duration { get; set; }
     }
 }

@@ -1,6 +1,6 @@
 // Stand-in for Silverlight's XAML parser behind Application.LoadComponent and DataTemplate.LoadContent: reads the .xaml
 // the app embeds and builds the element tree (elements, attribute values, event handlers of the x:Class, x:Name,
-// resources and {StaticResource}, {Binding}, property elements, item templates).
+// resources and {StaticResource}, {Binding}, property elements, item templates, storyboards and their attached targets).
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -8,6 +8,7 @@ using System.Linq;
 using System.Reflection;
 using System.Windows.Controls;
 using System.Windows.Data;
+using System.Windows.Media.Animation;
 using System.Windows.Media.Imaging;
 using System.Xml.Linq;
 using Microsoft.Phone.Shell;
@@ -84,6 +85,8 @@ namespace System.Windows
             if (type == typeof(DataTemplate))
                 return new DataTemplate { Xml = x.Elements().First(), Component = ctx.Component };
             obj = obj ?? Activator.CreateInstance(type);
+            if (obj is Storyboard)
+                ((Storyboard)obj).names = ctx.Names;
             ctx.Open.Add(obj);
             foreach (var a in x.Attributes())
             {
@@ -95,9 +98,11 @@ namespace System.Windows
                     if (obj is FrameworkElement)
                         ((FrameworkElement)obj).Name = a.Value;
                 }
-                // x:Key, x:Class, design-time attributes and attached properties (Grid.Row, SystemTray.IsVisible) set nothing here.
+                // x:Key, x:Class, design-time attributes and attached properties without a Set method (Grid.Row, SystemTray.IsVisible) set nothing here.
                 else if (a.Name.NamespaceName == string.Empty && !a.Name.LocalName.Contains("."))
                     SetMember(obj, a.Name.LocalName, a.Value, ctx);
+                else if (a.Name.NamespaceName == string.Empty)
+                    SetAttached(obj, a.Name.LocalName, a.Value);
             }
             foreach (var child in x.Elements())
             {
@@ -158,6 +163,8 @@ namespace System.Windows
                 ((Panel)obj).Children.Add((UIElement)child);
             else if (obj is ContentControl)
                 ((ContentControl)obj).Content = child;
+            else if (obj is Storyboard)
+                ((Storyboard)obj).Children.Add((DoubleAnimation)child);
             else if (obj is Border)
                 ((Border)obj).Child = (UIElement)child;
             else
@@ -194,6 +201,17 @@ namespace System.Windows
                 p.SetValue(obj, v);
         }
 
+        /// <summary>Owner.Property="value": the owner's static SetProperty(element, value), where the stand-in has one.</summary>
+        static void SetAttached(object obj, string name, string value)
+        {
+            int dot = name.IndexOf('.');
+            var owner = PresentationNamespaces.Select(n => typeof(XamlLoader).Assembly.GetType(n + "." + name.Substring(0, dot))).FirstOrDefault(t => t != null);
+            var set = owner?.GetMethod("Set" + name.Substring(dot + 1), BindingFlags.Public | BindingFlags.Static);
+            object v;
+            if (set != null && FromString(value, set.GetParameters()[1].ParameterType, out v))
+                set.Invoke(null, new[] { obj, v });
+        }
+
         static bool FromString(string s, Type t, out object v)
         {
             var u = Nullable.GetUnderlyingType(t) ?? t;
@@ -210,6 +228,8 @@ namespace System.Windows
                 v = d;
             else if (u.IsEnum)
                 v = Enum.Parse(u, s, true);
+            else if (u == typeof(Duration))
+                v = new Duration(TimeSpan.Parse(s, System.Globalization.CultureInfo.InvariantCulture));
             else if (u == typeof(Uri))
                 v = new Uri(s, UriKind.RelativeOrAbsolute);
             else if (u.IsAssignableFrom(typeof(BitmapImage)))

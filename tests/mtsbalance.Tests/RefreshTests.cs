@@ -86,7 +86,9 @@ namespace mtsbalance.Tests
             Start();
             var screen = Add("9219999999", "Mega3pass", 2, 2);
             Assert.Contains("message box: Вход заблокирован (9219999999)", screen);
-            Assert.Contains("== UnlockDetailsPage", phone.Ok());
+            var page = phone.Ok();
+            Assert.Contains("== UnlockDetailsPage", page);
+            Assert.Contains("разрешите вход из программ", page);
         }
 
         [Fact]

@@ -79,6 +79,19 @@ namespace mtsbalance.Tests
         }
 
         [Fact]
+        public void ThePasswordHelpOpensClosesAndFollowsTheOperator()
+        {
+            phone.Start();
+            phone.Tap("btnAddFirstPhone");
+            var screen = phone.Tap("rectPasswordHelp");
+            Assert.Contains("Что бы задать пароль от Интернет-Помощника:", screen);
+            Assert.Contains("\"Пароль не отправляется никуда, кроме сайта МТС, и хранится только на Вашем телефоне.\"", screen);
+            Assert.DoesNotContain("Интернет-Помощника", phone.Tap("rectPasswordHelp"));
+            phone.Pick("lpOperator", 2);
+            Assert.Contains("Что бы задать пароль от Сервис-Гида:", phone.Tap("rectPasswordHelp"));
+        }
+
+        [Fact]
         public void EditingANumberThenBackRestoresIt()
         {
             phone.Start();
