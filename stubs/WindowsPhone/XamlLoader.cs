@@ -124,7 +124,7 @@ namespace System.Windows
             var stub = typeof(XamlLoader).Assembly;
             Type t = null;
             if (ns == Presentation)
-                t = PresentationNamespaces.Select(n => stub.GetType(n + "." + name.LocalName)).FirstOrDefault(n => n != null);
+                t = PresentationType(name.LocalName);
             else if (ns.StartsWith("clr-namespace:"))
             {
                 var parts = ns.Substring(14).Split(';');
@@ -135,6 +135,12 @@ namespace System.Windows
             if (t == null)
                 throw new InvalidOperationException("XAML: unknown element " + name);
             return t;
+        }
+
+        /// <summary>The stand-in's type of that name in the presentation namespaces, or null.</summary>
+        static Type PresentationType(string name)
+        {
+            return PresentationNamespaces.Select(n => typeof(XamlLoader).Assembly.GetType(n + "." + name)).FirstOrDefault(t => t != null);
         }
 
         static void PropertyElement(object obj, string property, XElement x, Context ctx)
@@ -205,7 +211,7 @@ namespace System.Windows
         static void SetAttached(object obj, string name, string value)
         {
             int dot = name.IndexOf('.');
-            var owner = PresentationNamespaces.Select(n => typeof(XamlLoader).Assembly.GetType(n + "." + name.Substring(0, dot))).FirstOrDefault(t => t != null);
+            var owner = PresentationType(name.Substring(0, dot));
             var set = owner?.GetMethod("Set" + name.Substring(dot + 1), BindingFlags.Public | BindingFlags.Static);
             object v;
             if (set != null && FromString(value, set.GetParameters()[1].ParameterType, out v))
