@@ -33,17 +33,19 @@ namespace braravex.w7p.mtsbalance
         {
             HttpWebRequest request = (HttpWebRequest)result.AsyncState;
             IsolatedStorageFileStream isfs = null;
+            WebResponse response = null;
             try
             {
-                WebResponse response = request.EndGetResponse(result);
+                response = request.EndGetResponse(result);
                 Stream stream = response.GetResponseStream();
                 XDocument xdocument = XDocument.Load(stream);
                 stream.Close();
 
-                // Both attributes are required; if either is missing, the exception is swallowed
-                // and the file is not saved.
+                // Both attributes are required and read before either is stored; if either is
+                // missing, the exception is swallowed and neither pattern nor the file changes.
+                string limit = xdocument.Root.Attribute("limit").Value;
                 App.AppSettings.BalanceParserString = xdocument.Root.Attribute("balance").Value;
-                App.AppSettings.LimitParserString = xdocument.Root.Attribute("limit").Value;
+                App.AppSettings.LimitParserString = limit;
 
                 using (IsolatedStorageFile storage = IsolatedStorageFile.GetUserStoreForApplication())
                 {
@@ -63,6 +65,10 @@ namespace braravex.w7p.mtsbalance
                 if (isfs != null)
                 {
                     isfs.Close();
+                }
+                if (response != null)
+                {
+                    response.Close();
                 }
             }
 

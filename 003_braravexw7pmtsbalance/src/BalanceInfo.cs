@@ -189,14 +189,14 @@ namespace braravex.w7p.mtsbalance
             {
                 return _Counters;
             }
-            // The three filtered lists are rebuilt from the new collection. CollectedCounters is
-            // not raised here, so RedrawCounters is needed to refresh it.
+            // The three filtered lists are rebuilt from the new collection, and each is raised.
             set
             {
                 _Counters = value;
                 InvokePropertyChanged("Counters");
                 InvokePropertyChanged("BasicCounters");
                 InvokePropertyChanged("AccumulatorCounters");
+                InvokePropertyChanged("CollectedCounters");
             }
         }
 

@@ -123,7 +123,7 @@ namespace braravex.w7p.mtsbalance
             DateTime currentDate = DateTime.Now;
             // A reload on the current day shows only the time, and any other day adds the short
             // date. Both use the current culture's short formats.
-            if (currentDate.DayOfYear == ((DateTime)value).DayOfYear)
+            if (currentDate.Date == ((DateTime)value).Date)
             {
                 return string.Format("{0}", ((DateTime)value).ToShortTimeString());
             }

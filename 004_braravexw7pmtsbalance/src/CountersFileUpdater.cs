@@ -22,17 +22,20 @@ namespace braravex.w7p.mtsbalance
         {
             var request = (HttpWebRequest)result.AsyncState;
             IsolatedStorageFileStream stream = null;
+            WebResponse response = null;
             try
             {
-                var response = request.EndGetResponse(result);
+                response = request.EndGetResponse(result);
 
                 var responseStream = response.GetResponseStream();
                 XDocument xd = XDocument.Load(responseStream);
                 responseStream.Close();
-                // Both parser patterns are updated before the file is written, so a failed write
-                // leaves new patterns with the old counters file.
+                // Both attributes are read before either pattern is stored, so a missing one
+                // changes neither. Both patterns are updated before the file is written, so a
+                // failed write leaves new patterns with the old counters file.
+                var limit = xd.Root.Attribute("limit").Value;
                 App.AppSettings.BalanceParserString = xd.Root.Attribute("balance").Value;
-                App.AppSettings.LimitParserString = xd.Root.Attribute("limit").Value;
+                App.AppSettings.LimitParserString = limit;
                 using (IsolatedStorageFile storeFile = IsolatedStorageFile.GetUserStoreForApplication())
                 {
                         stream = storeFile.OpenFile(ApplicationSettings.CountersFilePath, FileMode.Create, FileAccess.Write);
@@ -51,6 +54,10 @@ namespace braravex.w7p.mtsbalance
                 if (stream != null)
                 {
                     stream.Close();
+                }
+                if (response != null)
+                {
+                    response.Close();
                 }
             }
 

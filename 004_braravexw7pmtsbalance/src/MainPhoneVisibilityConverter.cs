@@ -27,10 +27,9 @@ namespace braravex.w7p.mtsbalance
         #endregion
 
         /// <summary>
-        /// This helper passes a boxed bool into Convert, which casts to string; that cast throws
-        /// InvalidCastException for any bool.
+        /// Lets code-behind get the same mapping for a phone string that a binding would use.
         /// </summary>
-        public static Visibility Convert(bool value)
+        public static Visibility Convert(string value)
         {
             MainPhoneVisibilityConverter myVisibilityConverter = new MainPhoneVisibilityConverter();
             return (Visibility)myVisibilityConverter.Convert(value, typeof(string), null, System.Globalization.CultureInfo.InvariantCulture);
@@ -56,7 +55,7 @@ namespace braravex.w7p.mtsbalance
 
         #endregion
 
-        public static Visibility Convert(bool value)
+        public static Visibility Convert(string value)
         {
             MainPhoneInvertedVisibilityConverter myVisibilityConverter = new MainPhoneInvertedVisibilityConverter();
             return (Visibility)myVisibilityConverter.Convert(value, typeof(string), null, System.Globalization.CultureInfo.InvariantCulture);

@@ -170,7 +170,8 @@ namespace braravex.w7p.mtsbalance
             if (IsNewPhone)
             {
                 // Duplicates are rejected because other code looks phones up with Single and would
-                // throw on two equal numbers. Edits to an existing phone skip this check.
+                // throw on two equal numbers. An edited phone is already in the list, so it is
+                // checked below for a second entry with its number.
                 if (App.ViewModel.BalanceInfos.SingleOrDefault(c => c.Phone == bi.Phone) == null)
                 {
                     App.ViewModel.BalanceInfos.Add(bi);
@@ -186,6 +187,11 @@ namespace braravex.w7p.mtsbalance
                     MessageBox.Show("Этот телефон уже есть с списке");
                     return;
                 }
+            }
+            else if (App.ViewModel.BalanceInfos.Count(c => c.Phone == bi.Phone) > 1)
+            {
+                MessageBox.Show("Этот телефон уже есть с списке");
+                return;
             }
 
             // The main-phone pointer is a phone string, so renaming the main phone must also

@@ -16,9 +16,9 @@ namespace braravex.w7p.mtsbalance
         {
             var v = Assembly.GetExecutingAssembly().FullName.Split('=')[1];
             appVersion = v.Split(',')[0];
-            // IndexOf starts at index 2, so the first dot is skipped when the major version has
-            // one digit. A second dot must exist or Substring throws.
-            appVersion = "v" + appVersion.Substring(0, appVersion.IndexOf('.', 2));
+            // Major and minor are kept: the search for the second dot starts after the first.
+            // A second dot must exist or Substring throws.
+            appVersion = "v" + appVersion.Substring(0, appVersion.IndexOf('.', appVersion.IndexOf('.') + 1));
             InitializeComponent();
         }
 

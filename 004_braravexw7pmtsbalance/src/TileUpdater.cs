@@ -337,9 +337,10 @@ namespace braravex.w7p.mtsbalance
                 if (null != tileToUpdate)
                 {
                     StandardTileData tileData;
-                    // The back image is used only for more than one account with the setting on.
-                    // Otherwise an empty relative Uri removes the back face.
-                    if (App.ViewModel.BalanceInfos.Count>1 && App.AppSettings.BacktileEnabled)
+                    // The back image is used only for more than one account with a balance, as
+                    // GenerateBackTile counts them, with the setting on. Otherwise an empty
+                    // relative Uri removes the back face.
+                    if (App.ViewModel.BalanceInfos.Where(c => c.Balance != int.MinValue).Count()>1 && App.AppSettings.BacktileEnabled)
                     {
                         tileData = new StandardTileData
                         {

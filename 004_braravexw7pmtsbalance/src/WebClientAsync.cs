@@ -82,16 +82,25 @@ namespace braravex.w7p.mtsbalance
         }
         /// <summary>
         /// Writes the UTF-8 encoded form data before requesting the response. The data must already
-        /// be URL-encoded by the caller.
+        /// be URL-encoded by the caller. A connection failure gives the same error text as a
+        /// failed response.
         /// </summary>
         private void GetRequestStreamCallback(IAsyncResult asynchronousResult)
         {
             var webRequest = ((Tuple<HttpWebRequest, string>) asynchronousResult.AsyncState).Item1;
-            var postStream = webRequest.EndGetRequestStream(asynchronousResult);
-            var byteArray = System.Text.Encoding.GetEncoding("UTF-8").GetBytes(((Tuple<HttpWebRequest, string>)asynchronousResult.AsyncState).Item2);
-            postStream.Write(byteArray, 0, byteArray.Length);
-            postStream.Close();
-            webRequest.BeginGetResponse(ReadWebRequestCallback, webRequest);
+            try
+            {
+                var postStream = webRequest.EndGetRequestStream(asynchronousResult);
+                var byteArray = System.Text.Encoding.GetEncoding("UTF-8").GetBytes(((Tuple<HttpWebRequest, string>)asynchronousResult.AsyncState).Item2);
+                postStream.Write(byteArray, 0, byteArray.Length);
+                postStream.Close();
+                webRequest.BeginGetResponse(ReadWebRequestCallback, webRequest);
+            }
+            catch (WebException ex)
+            {
+                if (OnGetContentComplete != null)
+                    OnGetContentComplete.Invoke("Ошибка подключения к интернет." + ex);
+            }
         }
 
         /// <summary>

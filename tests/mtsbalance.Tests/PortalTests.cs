@@ -3,10 +3,14 @@ using System.Collections.Generic;
 using System.IO;
 using System.IO.IsolatedStorage;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using System.Xml.Linq;
 using braravex.w7p.mtsbalance;
+using braravex.w7p.mtsbalance.classes.beeline;
 using braravex.w7p.mtsbalance.classes.common;
+using braravex.w7p.mtsbalance.classes.megafon;
+using braravex.w7p.mtsbalance.classes.mts;
 using Portals;
 using Xunit;
 
@@ -122,6 +126,34 @@ namespace mtsbalance.Tests
             Assert.Equal((1024, CounterTypeEnum.Data), (C(r, "Мобильный интернет").CurrentValue, C(r, "Мобильный интернет").CounterType));
             Assert.Equal((87, CounterTypeEnum.Balance), (C(r, "balance").CurrentValue, C(r, "balance").CounterType));
             Assert.Contains("Мобильный интернет", bi.RawValues);
+        }
+
+        [Fact]
+        public void MegafonCellsGiveTheirFirstNumberAndAGroupOneCounter()
+        {
+            var flags = BindingFlags.NonPublic | BindingFlags.Static;
+            var html = "<div><div><div id=\"grid-header-inner-cont-DISCOUNTS\">Скидки и пакеты</div></div><div><table><tbody>" +
+                "<tr><td colspan=\"4\">Пакет минут</td></tr><tr><td>Минуты</td><td>мин</td><td>100 мин</td><td></td></tr>" +
+                "<tr><td>Минуты</td><td>мин</td><td> 120 мин</td><td></td></tr></tbody></table></div></div>" +
+                "<table><tr><td><div>Баланс:</div></td><td></td><td>\n 87,10 руб.</td></tr></table>";
+            var counters = (List<Counter>)typeof(ServiceGuide).GetMethod("ExtractCounters", flags).Invoke(null, new object[] { html, string.Empty });
+            Assert.Equal(("Пакет минут", 120), (counters.Single().Code, counters.Single().CurrentValue));
+            Assert.Equal(87, typeof(ServiceGuide).GetMethod("ExtractBalance", flags).Invoke(null, new object[] { html }));
+        }
+
+        [Fact]
+        public void AFailedLastRequestIsAnErrorOnEveryChain()
+        {
+            var failed = "Ошибка подключения к интернет.System.Net.WebException: Unable to connect to the remote server";
+            foreach (var (steps, last) in new[] { (typeof(PersonalCabUpdater), "PrepaidFinancialInfo"), (typeof(PersonalCabUpdater), "PostpaidFinancialInfo"),
+                (typeof(ServiceGuideUpdater), "AccountInfo"), (typeof(IHelperUpdaterPDA), "Logoff") })
+            {
+                WebStepsResultArgs result = null;
+                var chain = Activator.CreateInstance(steps, new WebStepsResult(r => result = r), Phone("9031234567", "Bee1pass", 2));
+                steps.GetMethod(last, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(chain, new object[] { failed });
+                Assert.True(result.IsError, last);
+                Assert.Equal("Страница с данными не доступна", result.ErrorType);
+            }
         }
 
         [Fact]

@@ -2,6 +2,7 @@ using System;
 using System.IO.IsolatedStorage;
 using System.Linq;
 using System.Text.RegularExpressions;
+using System.Windows;
 using braravex.w7p.mtsbalance;
 using Microsoft.Phone.Marketplace;
 using Phone;
@@ -137,10 +138,20 @@ namespace mtsbalance.Tests
             var screen = phone.Tap("сохранить");
             Assert.Contains("\"основной\"", Row(screen, 1));
             Assert.Contains("btnMakeMain", Row(screen, 2));
+
+            // Nor may an edit give a number that is in the list already.
+            phone.Tap("rectEdit", 2);
+            phone.Type("txtPhoneNumber", "9161234567");
+            Assert.Contains("Этот телефон уже есть с списке", phone.Tap("сохранить"));
+            phone.Ok();
+            Assert.Contains("\"9261234567\"", Row(phone.Back(), 2));
+
             screen = phone.Tap("btnMakeMain");
             Assert.Contains("\"основной\"", Row(screen, 2));
             Assert.Contains("btnMakeMain", Row(screen, 1));
             Assert.Equal("9261234567", App.ViewModel.MainPhone);
+            Assert.Equal(Visibility.Visible, MainPhoneVisibilityConverter.Convert("9261234567"));
+            Assert.Equal(Visibility.Visible, MainPhoneInvertedVisibilityConverter.Convert("9161234567"));
             IsolatedStorageSettings.Reset();
             Assert.Equal("9261234567", new ApplicationSettings().MainPhone);
         }

@@ -124,6 +124,9 @@ namespace mtsbalance.Tests
             phone.Type("pbPassword", "Mega1pass");
             phone.Tap("сохранить");
             phone.Back();
+            // The new number has no balance yet, so the main number's refresh shows no back.
+            phone.Tap("rectReload");
+            Assert.Contains("back: (none)", phone.Tile());
             phone.Pick("pivotBalanceInfo", 2);
             phone.Tap("rectReload");
             var tile = phone.Tile();

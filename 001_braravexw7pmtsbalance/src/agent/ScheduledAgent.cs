@@ -125,8 +125,8 @@ namespace braravex.w7p.mtsbalance.agent
                 App.AppSettings.Save();
 
 
-                // NotifyComplete waits for tile generation. The handler is static and added on
-                // every run, so it stays attached.
+                // NotifyComplete waits for tile generation. The event is static, so the handler
+                // takes itself off when it runs.
                 TileUpdater.OnTileGeneratedComplete += new TileUpdater.TileGenerated(TileUpdater_OnTileGeneratedComplete);
                 // Tile images are built on the UI dispatcher.
                 Deployment.Current.Dispatcher.BeginInvoke(() =>
@@ -146,6 +146,7 @@ namespace braravex.w7p.mtsbalance.agent
 
         private void TileUpdater_OnTileGeneratedComplete()
         {
+            TileUpdater.OnTileGeneratedComplete -= new TileUpdater.TileGenerated(TileUpdater_OnTileGeneratedComplete);
             NotifyComplete();
         }
 

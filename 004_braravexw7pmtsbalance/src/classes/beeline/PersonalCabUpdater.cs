@@ -85,8 +85,13 @@ namespace braravex.w7p.mtsbalance.classes.beeline
             var counters = PersonalCab.ExtractCounters(content, ref rawCounters);
             bi.RawValues = rawCounters;
 
-            // Single throws when there is no balance counter or more than one, and then
-            // OnUpdateComplete is never called for this run.
+            // A page without exactly one balance counter, such as the error text of a failed
+            // connection, is reported as an error.
+            if (counters.Count(c => c.CounterType == CounterTypeEnum.Balance) != 1)
+            {
+                OnUpdateComplete(new WebStepsResultArgs(bi, true, "Страница с данными не доступна", "Попробуйте обратиться позже."));
+                return;
+            }
             int main_balance = counters.Single(c => c.CounterType == CounterTypeEnum.Balance).CurrentValue;
 
             OnUpdateComplete(new WebStepsResultArgs(bi, false, string.Empty, string.Empty)
@@ -107,6 +112,13 @@ namespace braravex.w7p.mtsbalance.classes.beeline
             bi.RawValues = "[beeline postpaid]";
 
             int amount = PersonalCab.ExtractPostpaidBalance(content);
+            // A page without the balance, such as the error text of a failed connection, is
+            // reported as an error.
+            if (amount == Int32.MinValue)
+            {
+                OnUpdateComplete(new WebStepsResultArgs(bi, true, "Страница с данными не доступна", "Попробуйте обратиться позже."));
+                return;
+            }
 
             // Only the balance is read for postpaid, so the list always has exactly this one
             // counter.

@@ -138,9 +138,10 @@ namespace braravex.w7p.mtsbalance.classes.megafon
                             }
                         }
                     }
-                    // This runs for every row, so after its data row a counter is added again for
-                    // each further row. Zero and the -1 "no value" results are skipped.
-                    if (c.CurrentValue > 0)
+                    // This runs for every row, so a counter already in the list is not added again
+                    // for a further data row of its group. Zero and the -1 "no value" results are
+                    // skipped.
+                    if (c.CurrentValue > 0 && !counters.Contains(c))
                     counters.Add(c);
                 }
             }
@@ -187,8 +188,8 @@ namespace braravex.w7p.mtsbalance.classes.megafon
             var doc = new HtmlDocument();
             doc.LoadHtml(content);
 
-            // The last matching cell wins. The leading run of digits, signs, dots and commas is
-            // parsed and the fraction is truncated. For example, "-12,75 руб" gives -12.
+            // The last matching cell wins. The first number in it, with its sign, dots and
+            // commas, is parsed and the fraction is truncated. For example, " -12,75 руб" gives -12.
             var nodes = new HtmlAbstractor(doc.DocumentNode).SelectNodes("//div[.=\"Баланс:\"]/../../td[3]");
 
             string balance = string.Empty;
@@ -196,11 +197,10 @@ namespace braravex.w7p.mtsbalance.classes.megafon
             {
                 balance = node.Value;
             }
-            var rg = new Regex(@"[-\.,0-9]*", RegexOptions.Compiled | RegexOptions.IgnoreCase);
+            var rg = new Regex(@"-?[0-9][\.,0-9]*", RegexOptions.Compiled | RegexOptions.IgnoreCase);
             var ma = rg.Match(balance);
             string balanceText = ma.Success ? ma.Value : string.Empty;
-            // Int32.MinValue means "not found". The regex can match an empty string, which also
-            // leads here.
+            // Int32.MinValue means "not found": no cell, or no number in it.
             if (balanceText != string.Empty)
                 return (int)double.Parse(balanceText.Replace(',', '.'), NumberFormatInfo.InvariantInfo);
             else
@@ -219,7 +219,7 @@ namespace braravex.w7p.mtsbalance.classes.megafon
             {
                 balance = node.Value;
             }
-            var rg = new Regex(@"[-\.,0-9]*", RegexOptions.Compiled | RegexOptions.IgnoreCase);
+            var rg = new Regex(@"-?[0-9][\.,0-9]*", RegexOptions.Compiled | RegexOptions.IgnoreCase);
             var ma = rg.Match(balance);
             string balanceText = ma.Success ? ma.Value : string.Empty;
             if (balanceText != string.Empty)
@@ -246,10 +246,10 @@ namespace braravex.w7p.mtsbalance.classes.megafon
 
         static int GetCounterValue(string value)
         {
-            Regex rgx = new Regex(@"([\.,0-9]*)");
+            Regex rgx = new Regex(@"([0-9][\.,0-9]*)");
             Match ma = rgx.Match(value);
-            // An empty cell gives -1. Text that starts without a digit matches an empty string,
-            // and double.Parse throws on it.
+            // An empty cell, or one without a number, gives -1. The first number is taken even
+            // when the text starts with spaces or letters.
             if (value.Trim() == "")
                 return -1;
             if (ma.Success)

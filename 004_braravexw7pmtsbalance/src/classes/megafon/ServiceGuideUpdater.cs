@@ -85,7 +85,15 @@ namespace braravex.w7p.mtsbalance.classes.megafon
         {
             string raw = string.Empty;
             var counters = ServiceGuide.ExtractCounters(content, ref raw);
-            Complete(counters, raw, ServiceGuide.ExtractBalance(content), ServiceGuide.ExtractLimit(content));
+            int balance = ServiceGuide.ExtractBalance(content);
+            // A page without the balance, such as the error text of a failed connection, is
+            // reported as an error.
+            if (balance == int.MinValue)
+            {
+                OnUpdateComplete(new WebStepsResultArgs(bi, true, "Страница с данными не доступна", "Попробуйте обратиться позже."));
+                return;
+            }
+            Complete(counters, raw, balance, ServiceGuide.ExtractLimit(content));
         }
 
         private void Complete(System.Collections.Generic.List<Counter> counters, string raw, int balance, int limit)

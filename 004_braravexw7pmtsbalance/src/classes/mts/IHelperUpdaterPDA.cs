@@ -85,6 +85,13 @@ namespace braravex.w7p.mtsbalance.classes.mts
             WebClientAsync wca = new WebClientAsync();
             wca.OnGetContentComplete += new WebClientAsync.GetContentResult(LoggedOff);
             wca.StartGetContent("https://" + IHelper.GetRegionURL(bi.RegionNumber, true) + "/security.mvc/logoff", null, ref cookies, true);
+            // As on the desktop site, a page without the balance caption, such as the error text
+            // of a failed connection, is reported as an error.
+            if (!IHelper.IsAccountStatusAccessed(content))
+            {
+                this.OnUpdateComplete(new WebStepsResultArgs(bi, true, "Страница с данными не доступна", "Попробуйте обратиться позже."));
+                return;
+            }
             List<Counter> counters = IHelper.ExtractCounters(content, bi, out isWarning);
             int balance = IHelper.ExtractBalance(content);
             string tarif_plan = IHelper.ExtractTarifPlan(content);
