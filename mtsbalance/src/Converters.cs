@@ -190,7 +190,7 @@ namespace braravex.w7p.mtsbalance
         public object Convert(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
         {
             // The whole BalanceInfo is bound here, not just a region number.
-            return OperatorsModel.GetOperaorAndRegionAsText((BalanceInfo)value);
+            return OperatorsModel.GetOperatorAndRegionAsText((BalanceInfo)value);
         }
 
         public object ConvertBack(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)

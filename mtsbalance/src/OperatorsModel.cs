@@ -235,14 +235,14 @@ namespace braravex.w7p.mtsbalance
         /// </summary>
         /// <param name="bi">Информация о телефоне и его балансе</param>
         /// <returns>Оператор в скобках и наименование региона</returns>
-        public static string GetOperaorAndRegionAsText(BalanceInfo bi)
+        public static string GetOperatorAndRegionAsText(BalanceInfo bi)
         {
             // Operators[...] is formatted through Operator.ToString, which returns Name, so the
             // result looks like "[МТС] Сибирь".
             return string.Format("[{0}] {1}", Operators[bi.Operator], Operators[bi.Operator].Regions[bi.RegionNumber].Name);
         }
 
-        public static string GetOperaorAndRegionAsText(int operatorNumber, int regionNumber)
+        public static string GetOperatorAndRegionAsText(int operatorNumber, int regionNumber)
         {
             return string.Format("[{0}] {1}", Operators[operatorNumber],
                                  Operators[operatorNumber].Regions[regionNumber].Name);

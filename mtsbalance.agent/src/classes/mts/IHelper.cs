@@ -472,7 +472,7 @@ namespace braravex.w7p.mtsbalance.classes.mts
 
         }
 
-        public static bool WorngPassword(string content)
+        public static bool WrongPassword(string content)
         {
 
             if (content.Contains("Введен неверный пароль."))

@@ -59,7 +59,7 @@ namespace braravex.w7p.mtsbalance.classes.mts
                 {
                     OnUpdateComplete(new WebStepsResultArgs(bi, true, "Пароль не задан", IHelper.GetError(content)));
                 }
-                else if (IHelper.WorngPassword(content))
+                else if (IHelper.WrongPassword(content))
                 {
                     OnUpdateComplete(new WebStepsResultArgs(bi, true, "Пароль не верный", IHelper.GetError(content)));
                 }

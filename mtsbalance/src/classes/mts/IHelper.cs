@@ -348,7 +348,7 @@ namespace braravex.w7p.mtsbalance.classes.mts
             return false;
         }
 
-        public static bool WorngPassword(string content)
+        public static bool WrongPassword(string content)
         {
             if (content.Contains("Введен неверный пароль."))
             {

@@ -53,7 +53,7 @@ namespace braravex.w7p.mtsbalance.classes.mts
                     OnUpdateComplete(new WebStepsResultArgs(bi, true, "Пароль не задан", IHelper.GetError(content)));
                     return;
                 }
-                if (IHelper.WorngPassword(content))
+                if (IHelper.WrongPassword(content))
                 {
                     OnUpdateComplete(new WebStepsResultArgs(bi, true, "Пароль не верный", IHelper.GetError(content)));
                     return;

@@ -54,7 +54,7 @@ namespace braravex.w7p.mtsbalance.classes.mts
                     this.OnUpdateComplete(new WebStepsResultArgs(bi, true, "Пароль не задан", IHelper.GetError(content)));
                     return;
                 }
-                if (IHelper.WorngPassword(content))
+                if (IHelper.WrongPassword(content))
                 {
                     this.OnUpdateComplete(new WebStepsResultArgs(bi, true, "Пароль не верный", IHelper.GetError(content)));
                     return;
