@@ -23,27 +23,27 @@ namespace GalroLin.Lib.HapHelper
 
 		protected override IEnumerable<HtmlAbstractor> InnerGetRelevant (HtmlAbstractor context) {
 			if (context == null) { return EmptyAbstractorArray; }
-			IEnumerable<HtmlAbstractor> attributes = null;
+			IEnumerable<HtmlAbstractor> nodes = null;
 			switch (Axis) {
-				case XPathAxis.Ancestor			: attributes = context.GetAncestors();			break;
-				case XPathAxis.AncestorOrSelf   : attributes = context.GetAncestorsOrSelf();	break;
-				case XPathAxis.Attribute        : attributes = context.GetAttributes(); 		break;
-				case XPathAxis.Child            : attributes = context.GetChildren(); 			break;
-				case XPathAxis.Descendant       : attributes = context.GetDescendants(); 		break;
-				case XPathAxis.DescendantOrSelf : attributes = context.GetDescendantsOrSelf(); 	break;
-				case XPathAxis.FollowingSibling : attributes = context.GetNextSibling(); 		break;
-				case XPathAxis.Following        : attributes = context.GetNext(); 				break;
-				case XPathAxis.Parent           : attributes = context.GetParent(); 			break;
-				case XPathAxis.PrecedingSibling : attributes = context.GetPreviousSibling();	break;
-				case XPathAxis.Self             : attributes = context.GetSelf(); 				break;
-				case XPathAxis.Root             : attributes = context.GetRoot(); 				break;
+				case XPathAxis.Ancestor			: nodes = context.GetAncestors();			break;
+				case XPathAxis.AncestorOrSelf   : nodes = context.GetAncestorsOrSelf();	break;
+				case XPathAxis.Attribute        : nodes = context.GetAttributes(); 		break;
+				case XPathAxis.Child            : nodes = context.GetChildren(); 			break;
+				case XPathAxis.Descendant       : nodes = context.GetDescendants(); 		break;
+				case XPathAxis.DescendantOrSelf : nodes = context.GetDescendantsOrSelf(); 	break;
+				case XPathAxis.FollowingSibling : nodes = context.GetNextSibling(); 		break;
+				case XPathAxis.Following        : nodes = context.GetNext(); 				break;
+				case XPathAxis.Parent           : nodes = context.GetParent(); 			break;
+				case XPathAxis.PrecedingSibling : nodes = context.GetPreviousSibling();	break;
+				case XPathAxis.Self             : nodes = context.GetSelf(); 				break;
+				case XPathAxis.Root             : nodes = context.GetRoot(); 				break;
 			}
-			// Axes with no case here (for example Preceding or Namespace) leave attributes null
+			// Axes with no case here (for example Preceding or Namespace) leave nodes null
 			// and yield an empty result, as does a null context.
-			if (attributes == null) { return EmptyAbstractorArray; }
+			if (nodes == null) { return EmptyAbstractorArray; }
 			// The name filter applies to every axis, including Self, Parent and Root; the result
 			// is lazy where GetNamed is.
-			return attributes.GetNamed(Name);
+			return nodes.GetNamed(Name);
 		}
 
 	}

@@ -356,20 +356,20 @@ namespace braravex.w7p.mtsbalance
         /// </summary>
         public void SortCounters()
         {
-            ObservableCollection<Counter> tmp = new ObservableCollection<Counter>();
+            ObservableCollection<Counter> sorted = new ObservableCollection<Counter>();
 
             // Each type is taken once, so every counter appears exactly once, as long as
             // CounterType holds a declared enum value.
-            tmp.AddRange(_Counters.Where(c => c.CounterType == CounterTypeEnum.Balance));
-            tmp.AddRange(_Counters.Where(c => c.CounterType == CounterTypeEnum.Minutes));
-            tmp.AddRange(_Counters.Where(c => c.CounterType == CounterTypeEnum.SMS));
-            tmp.AddRange(_Counters.Where(c => c.CounterType == CounterTypeEnum.MMS));
-            tmp.AddRange(_Counters.Where(c => c.CounterType == CounterTypeEnum.Data));
-            tmp.AddRange(_Counters.Where(c => c.CounterType == CounterTypeEnum.Money));
-            tmp.AddRange(_Counters.Where(c => c.CounterType == CounterTypeEnum.Service));
-            tmp.AddRange(_Counters.Where(c => c.CounterType == CounterTypeEnum.Unknown));
+            sorted.AddRange(_Counters.Where(c => c.CounterType == CounterTypeEnum.Balance));
+            sorted.AddRange(_Counters.Where(c => c.CounterType == CounterTypeEnum.Minutes));
+            sorted.AddRange(_Counters.Where(c => c.CounterType == CounterTypeEnum.SMS));
+            sorted.AddRange(_Counters.Where(c => c.CounterType == CounterTypeEnum.MMS));
+            sorted.AddRange(_Counters.Where(c => c.CounterType == CounterTypeEnum.Data));
+            sorted.AddRange(_Counters.Where(c => c.CounterType == CounterTypeEnum.Money));
+            sorted.AddRange(_Counters.Where(c => c.CounterType == CounterTypeEnum.Service));
+            sorted.AddRange(_Counters.Where(c => c.CounterType == CounterTypeEnum.Unknown));
 
-            _Counters = tmp;
+            _Counters = sorted;
         }
     }
 }

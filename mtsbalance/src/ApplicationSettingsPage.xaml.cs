@@ -14,7 +14,7 @@ namespace braravex.w7p.mtsbalance
 
         private bool taskExist = false;
 
-        private const string ToastAgentName = "MTS-Balance";
+        private const string PeriodicTaskName = "MTS-Balance";
 
         // Constructor
         public ApplicationSettingsPage()
@@ -26,8 +26,8 @@ namespace braravex.w7p.mtsbalance
 
             // The switch starts from whether the scheduler already holds the agent, not from a
             // stored flag, so it matches what the phone will really run.
-            PeriodicTask _proc = ScheduledActionService.Find(ToastAgentName) as PeriodicTask;
-            taskExist = _proc != null;
+            PeriodicTask periodicTask = ScheduledActionService.Find(PeriodicTaskName) as PeriodicTask;
+            taskExist = periodicTask != null;
             // Setting IsChecked here raises tsAutoupdate_Checked; that handler finds the task and
             // adds nothing, so opening the page never registers a second one.
             tsAutoupdate.IsChecked = taskExist;
@@ -60,14 +60,14 @@ namespace braravex.w7p.mtsbalance
 
             // A task that is already there is left alone, so Checked can fire repeatedly without
             // piling up registrations.
-            PeriodicTask _proc = ScheduledActionService.Find(ToastAgentName) as PeriodicTask;
-            if (_proc == null)
+            PeriodicTask periodicTask = ScheduledActionService.Find(PeriodicTaskName) as PeriodicTask;
+            if (periodicTask == null)
             {
-                _proc = new PeriodicTask(ToastAgentName);
-                _proc.Description = "Автоматическое обновление информации о балансе и аккмуляторных счётчиках.";
+                periodicTask = new PeriodicTask(PeriodicTaskName);
+                periodicTask.Description = "Автоматическое обновление информации о балансе и аккмуляторных счётчиках.";
                 try
                 {
-                    ScheduledActionService.Add(_proc);
+                    ScheduledActionService.Add(periodicTask);
                     // The flag only flips after Add succeeds; on failure the switch stays on while
                     // no task exists.
                     taskExist = !taskExist;
@@ -82,14 +82,14 @@ namespace braravex.w7p.mtsbalance
 
         private void tsAutoupdate_Unchecked(object sender, RoutedEventArgs e)
         {
-            PeriodicTask _proc = ScheduledActionService.Find(ToastAgentName) as PeriodicTask;
-            if (_proc != null)
+            PeriodicTask periodicTask = ScheduledActionService.Find(PeriodicTaskName) as PeriodicTask;
+            if (periodicTask != null)
             {
                 try
                 {
-                    // Removal goes by the same name used for Find and Add, so ToastAgentName must
+                    // Removal goes by the same name used for Find and Add, so PeriodicTaskName must
                     // stay fixed across releases or old tasks are orphaned.
-                    ScheduledActionService.Remove(ToastAgentName);
+                    ScheduledActionService.Remove(PeriodicTaskName);
                     taskExist = !taskExist;
                 }
                 catch (Exception ex)
@@ -101,12 +101,12 @@ namespace braravex.w7p.mtsbalance
 
         private void hlbtnReportProblem_Click(object sender, RoutedEventArgs e)
         {
-            var sv = Assembly.GetExecutingAssembly().FullName;
-            var ss = sv.Split('=')[1];
-            var sa = ss.Split(',')[0];
+            var assemblyName = Assembly.GetExecutingAssembly().FullName;
+            var versionField = assemblyName.Split('=')[1];
+            var version = versionField.Split(',')[0];
 
             EmailComposeTask emailcomposer = new EmailComposeTask();
-            emailcomposer.Subject = "My Balance. Problem report. ["+ sa +"]";
+            emailcomposer.Subject = "My Balance. Problem report. ["+ version +"]";
             // The raw counter dump travels in the body so support can see what the portal
             // returned.
             emailcomposer.Body = string.Format("\r\n\r\n\r\n\r\nraw counters data:\r\n{0}", App.ViewModel.MainBalanceInfo.RawValues);

@@ -55,8 +55,7 @@ namespace braravex.w7p.mtsbalance
 
         private void rectSettings_Tap(object sender, System.Windows.Input.GestureEventArgs e)
         {
-            string navigateUri = String.Format("/PhonesPage.xaml");
-            NavigationService.Navigate(new Uri(navigateUri, UriKind.Relative));
+            NavigationService.Navigate(new Uri("/PhonesPage.xaml", UriKind.Relative));
         }
 
         private void PhoneApplicationPage_Loaded(object sender, RoutedEventArgs e)

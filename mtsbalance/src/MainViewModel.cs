@@ -52,8 +52,7 @@ namespace braravex.w7p.mtsbalance
             {
                 // SingleOrDefault throws if two entries share the same phone, so phone numbers
                 // must stay unique in BalanceInfos.
-                var bi = BalanceInfos.SingleOrDefault(c => c.Phone == MainPhone);
-                return bi;
+                return BalanceInfos.SingleOrDefault(c => c.Phone == MainPhone);
             }
         }
 
@@ -84,11 +83,11 @@ namespace braravex.w7p.mtsbalance
 
         public void LoadSettings()
         {
-            var appSettings = App.AppSettings.BalanceInfos;
-            if (appSettings == null)
+            var savedBalanceInfos = App.AppSettings.BalanceInfos;
+            if (savedBalanceInfos == null)
                 BalanceInfos = null;
             else
-                BalanceInfos = new ObservableCollection<BalanceInfo>(appSettings);
+                BalanceInfos = new ObservableCollection<BalanceInfo>(savedBalanceInfos);
             MainPhone = App.AppSettings.MainPhone;
             TrialCounter = App.AppSettings.TrialCounter;
         }
@@ -132,8 +131,8 @@ namespace braravex.w7p.mtsbalance
                     {
                         if (daysPastLastUpdate > ApplicationSettings.CountersFileUpdatePermanentPeriod)
                         {
-                            var some = new CountersFileUpdater();
-                            some.CheckForUpdate();
+                            var newCountersUpdater = new CountersFileUpdater();
+                            newCountersUpdater.CheckForUpdate();
                         }
                     }
             }

@@ -154,8 +154,7 @@ namespace braravex.w7p.mtsbalance
 
         /// <summary>
         /// Draws the front face from the account's selected counters and saves it as a PNG in
-        /// isolated storage. The variable named x is passed as the vertical coordinate of every
-        /// drawing call.
+        /// isolated storage.
         /// </summary>
         private void GenerateFrontTile(BalanceInfo bi)
         {
@@ -169,7 +168,7 @@ namespace braravex.w7p.mtsbalance
             int offset = 31; //offset for small counters
 
             // vertical offset
-            int x = 17;
+            int y = 17;
 
             int row = 0;
 
@@ -179,11 +178,11 @@ namespace braravex.w7p.mtsbalance
             switch (count)
             {
                 case 0:
-                    x += 43;
+                    y += 43;
                     break;
                 case 1:
                 case 2:
-                    x += 17;
+                    y += 17;
                     break;
                 default:
                     break;
@@ -196,22 +195,22 @@ namespace braravex.w7p.mtsbalance
 
                     if (c.CounterType == CounterTypeEnum.Balance)
                     {
-                        DrawIcon(bm, c.CounterTileIcon, 13, x, 1);
-                        MakeBigSemiBoldText(bm, bi.Balance.ToString(), 57, x-4);
+                        DrawIcon(bm, c.CounterTileIcon, 13, y, 1);
+                        MakeBigSemiBoldText(bm, bi.Balance.ToString(), 57, y-4);
 
                         // The balance line is taller than the small lines, so it adds its own 19
                         // before the next counter's offset.
-                        x += 19;
+                        y += 19;
                     }
                     else
                         if (!IsTrial)
                         {
                             // Small counters sit in two columns, 74 px apart, at 15 and 89. Only
                             // the left column (row 0) moves down by offset, so each pair shares a
-                            // line. For example, with x at 36 the first counter goes to 67 and the
+                            // line. For example, with y at 36 the first counter goes to 67 and the
                             // second stays at 67.
-                            DrawIcon(bm, c.CounterTileIcon, 15 + row * 74, x=x+offset*(1-row), 0.6);
-                            MakeSmallText(bm, c.CurrentValue.ToString(), 40 + row * 74, x-3);
+                            DrawIcon(bm, c.CounterTileIcon, 15 + row * 74, y=y+offset*(1-row), 0.6);
+                            MakeSmallText(bm, c.CurrentValue.ToString(), 40 + row * 74, y-3);
                             row++;
 
                             if (row == 2)
@@ -261,11 +260,11 @@ namespace braravex.w7p.mtsbalance
 
             WriteableBitmap bm = new WriteableBitmap((int)tileSize.Width, (int)tileSize.Height);
 
-            int heigh = 30;
+            int lineHeight = 30;
 
             int y = 8;
 
-            int sc = 0;
+            int lineCount = 0;
 
             // Centres the list vertically. Two accounts start at 53, three at 38, four at 23, five
             // at 16, and more at 8. Each line is 30 px tall.
@@ -293,15 +292,15 @@ namespace braravex.w7p.mtsbalance
                     DrawIcon(bm, "/mtsbalance;component/images/counters/balance.png", 12, y, 0.6);
                    // The returned width places the title 8 px after the balance. For example, a
                    // balance 40 px wide puts the title at 47+40=87.
-                   int titleLength = MakeSmallSemiBoldText(bm, b.Balance.ToString(), 39, y-2);
-                   MakeSmallText(bm,b.Title , 47+titleLength, y-2);
+                   int balanceWidth = MakeSmallSemiBoldText(bm, b.Balance.ToString(), 39, y-2);
+                   MakeSmallText(bm,b.Title , 47+balanceWidth, y-2);
 
-                    y += heigh;
-                    sc++;
+                    y += lineHeight;
+                    lineCount++;
 
                     // At most five lines fit on the 173 px tile, so any further accounts are not
                     // drawn.
-                    if (sc == 5)
+                    if (lineCount == 5)
                         break;
                 }
 

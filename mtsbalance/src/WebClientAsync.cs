@@ -21,11 +21,11 @@ namespace braravex.w7p.mtsbalance
         /// The same CookieContainer must be passed on each request so the portal session is kept
         /// between steps.
         /// </summary>
-        public void StartGetContent(string uri, string postData, ref CookieContainer cooks, bool useGet)
+        public void StartGetContent(string uri, string postData, ref CookieContainer cookies, bool useGet)
         {
             var requestUri = new Uri(uri);
             var webRequest = (HttpWebRequest)WebRequest.Create(requestUri);
-            webRequest.CookieContainer = cooks;
+            webRequest.CookieContainer = cookies;
             if (!useGet)
             {
                 webRequest.Method = "POST";
@@ -52,12 +52,12 @@ namespace braravex.w7p.mtsbalance
                 if (UseWindows1251)
                 {
                     var sb = new StringBuilder();
-                    using (BinaryReader ms = new BinaryReader(webResponse.GetResponseStream()))
+                    using (BinaryReader reader = new BinaryReader(webResponse.GetResponseStream()))
                     {
                         Encoding win1251 = new Windows1251Encoding();
                         var buffer = new byte[1024];
                         int size;
-                        while((size = ms.Read(buffer, 0, 1024))!=0)
+                        while((size = reader.Read(buffer, 0, 1024))!=0)
                         {
                             var str = win1251.GetString(buffer, 0, size);
                             sb.Append(str);

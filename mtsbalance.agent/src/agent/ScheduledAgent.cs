@@ -34,8 +34,8 @@ namespace braravex.w7p.mtsbalance.agent
                 return;
             }
 
-            string mphone = App.AppSettings.MainPhone;
-            BalanceInfo bi = App.AppSettings.BalanceInfos.SingleOrDefault(c => c.Phone == mphone);
+            string mainPhone = App.AppSettings.MainPhone;
+            BalanceInfo bi = App.AppSettings.BalanceInfos.SingleOrDefault(c => c.Phone == mainPhone);
 
             if (bi != null)
             {
@@ -74,14 +74,14 @@ namespace braravex.w7p.mtsbalance.agent
                 bi.Warning = result.IsWarning;
                 bi.Limit = result.Limit;
 
-                Counter f;
+                Counter existing;
                 foreach (Counter c in result.Counters)
                 {
                     // Codes must be unique in bi.Counters, otherwise SingleOrDefault throws.
-                    f = bi.Counters.SingleOrDefault(e => e.Code == c.Code);
-                    if (f != null)
+                    existing = bi.Counters.SingleOrDefault(e => e.Code == c.Code);
+                    if (existing != null)
                     {
-                        f.RefreshCounter(c);
+                        existing.RefreshCounter(c);
                     }
                     else
                     {

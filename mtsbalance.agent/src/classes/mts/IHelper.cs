@@ -100,15 +100,15 @@ namespace braravex.w7p.mtsbalance.classes.mts
             // the server, so it must still define a group named "value".
             var regex = new Regex(App.AppSettings.BalanceParserString, RegexOptions.IgnoreCase | RegexOptions.Compiled);
             var match = regex.Match(content);
-            string expire = HttpUtility.UrlDecode(match.Success ? match.Groups["value"].Value : string.Empty);
+            string balance = HttpUtility.UrlDecode(match.Success ? match.Groups["value"].Value : string.Empty);
 
             // An empty match means the balance was not found, and Int32.MinValue marks that;
             // callers must not treat it as a real amount.
-            if (expire != string.Empty)
+            if (balance != string.Empty)
             {
                 // A comma decimal is turned into a dot and parsed invariantly, so "123,45" becomes
                 // 123.45 and the cast truncates it to 123.
-                return (int)Double.Parse(expire.Replace(',', '.'), CultureInfo.InvariantCulture.NumberFormat);
+                return (int)Double.Parse(balance.Replace(',', '.'), CultureInfo.InvariantCulture.NumberFormat);
             }
             return Int32.MinValue;
         }
@@ -123,8 +123,7 @@ namespace braravex.w7p.mtsbalance.classes.mts
             // plan name must be the only strong item on that line.
             var regex = new Regex("<li>Тарифный план: <strong>(?<value>.*)</strong></li>", RegexOptions.IgnoreCase | RegexOptions.Compiled);
             var match = regex.Match(content);
-            string expire = HttpUtility.UrlDecode(match.Success ? match.Groups["value"].Value : string.Empty).Trim();
-            return expire;
+            return HttpUtility.UrlDecode(match.Success ? match.Groups["value"].Value : string.Empty).Trim();
         }
 
         /// <summary>
@@ -138,11 +137,11 @@ namespace braravex.w7p.mtsbalance.classes.mts
             // as the balance, with Int32.MinValue when nothing is found.
             var regex = new Regex(App.AppSettings.LimitParserString, RegexOptions.IgnoreCase | RegexOptions.Compiled);
             var match = regex.Match(content);
-            string expire = HttpUtility.UrlDecode(match.Success ? match.Groups["value"].Value : string.Empty);
+            string limit = HttpUtility.UrlDecode(match.Success ? match.Groups["value"].Value : string.Empty);
 
-            if (expire != string.Empty)
+            if (limit != string.Empty)
             {
-                return (int)Double.Parse(expire.Replace(',', '.'), CultureInfo.InvariantCulture.NumberFormat);
+                return (int)Double.Parse(limit.Replace(',', '.'), CultureInfo.InvariantCulture.NumberFormat);
             }
             return Int32.MinValue;
         }
@@ -178,9 +177,9 @@ namespace braravex.w7p.mtsbalance.classes.mts
             string myCountersFile = string.Format(ApplicationSettings.MyCountersFilePath, bi.Phone);
 
 
-            using (IsolatedStorageFile sdf = IsolatedStorageFile.GetUserStoreForApplication())
+            using (IsolatedStorageFile storeFile = IsolatedStorageFile.GetUserStoreForApplication())
             {
-                if (sdf.FileExists(myCountersFile) == true)
+                if (storeFile.FileExists(myCountersFile) == true)
                 {
                     countersFileCountersCount = TranslateCounters(myCountersFile, counters, null/*не обновляем myxd*/, accountStatus);
 
@@ -188,7 +187,7 @@ namespace braravex.w7p.mtsbalance.classes.mts
                     // base, keeping only the patterns that matched.
                     if (countersFileCountersCount != regexpCountersCount)//ограничили распознавание счетчиков
                     {
-                        sdf.DeleteFile(myCountersFile);
+                        storeFile.DeleteFile(myCountersFile);
 
                         // TranslateCounters clears the list first, so results from the stale
                         // per-phone file do not add up with these.
@@ -313,17 +312,17 @@ namespace braravex.w7p.mtsbalance.classes.mts
                                 break;
                         }
 
-                        bool code_exist = false;
+                        bool isUnique = false;
                         int num = 0;
 
                         // Codes are made unique because one pattern can match several items. A
                         // second "x" becomes "x_cn0", and a third becomes "x_cn0_cn1", since the
                         // suffix is added to the already changed code.
-                        while (!code_exist)
+                        while (!isUnique)
                         {
                             if (counters.SingleOrDefault(c => c.Code == myCode) == null)
                             {
-                                code_exist = true;
+                                isUnique = true;
                             }
                             else
                             {
@@ -535,9 +534,7 @@ namespace braravex.w7p.mtsbalance.classes.mts
             // The greedy ".*" takes the text of the last matching div on the line after "b_error".
             regex = new Regex("b_error.*\">(?<value>[^<>]*)</div", RegexOptions.IgnoreCase | RegexOptions.Compiled);
             match = regex.Match(content);
-            string viewState = HttpUtility.UrlDecode(match.Success ? match.Groups["value"].Value : string.Empty);
-
-            return viewState;
+            return HttpUtility.UrlDecode(match.Success ? match.Groups["value"].Value : string.Empty);
         }
 
         internal static bool IsAccountStatusAccessed(string content)

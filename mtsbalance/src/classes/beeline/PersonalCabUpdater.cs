@@ -15,12 +15,12 @@ namespace braravex.w7p.mtsbalance.classes.beeline
 
         public override void ExecuteSteps()
         {
-            var man = new WebClientAsync();
-            man.UseWindows1251 = true;
-            man.OnGetContentComplete += new WebClientAsync.GetContentResult(Check);
+            var wc = new WebClientAsync();
+            wc.UseWindows1251 = true;
+            wc.OnGetContentComplete += new WebClientAsync.GetContentResult(Check);
             // The first GET only checks that the portal answers; passing cookies by ref lets later
             // steps reuse the session it sets up.
-            man.StartGetContent(string.Format("https://{0}/", PersonalCab.GetRegionURL(bi.RegionNumber)), null, ref cookies, true);
+            wc.StartGetContent(string.Format("https://{0}/", PersonalCab.GetRegionURL(bi.RegionNumber)), null, ref cookies, true);
         }
 
         private void Check(string content)
@@ -33,7 +33,7 @@ namespace braravex.w7p.mtsbalance.classes.beeline
 
             // Phone and password are URL-encoded because they go into a form body; the other
             // fields must match what the portal's login form posts.
-            string s = string.Format("_stateParam=eCareLocale.currentLocale%3Dru_RU__Russian&_forwardName=null&_resetBreadCrumbs=false&_expandStatus=&userName={0}&password={1}&ecareAction={2}",
+            string postData = string.Format("_stateParam=eCareLocale.currentLocale%3Dru_RU__Russian&_forwardName=null&_resetBreadCrumbs=false&_expandStatus=&userName={0}&password={1}&ecareAction={2}",
                     HttpUtility.UrlEncode(bi.Phone),
                     HttpUtility.UrlEncode(bi.Password),
                     "login");
@@ -43,7 +43,7 @@ namespace braravex.w7p.mtsbalance.classes.beeline
             wc.OnGetContentComplete += new WebClientAsync.GetContentResult(AccountStatus);
             // Posting to loginPage.do with the same cookies makes the session that the balance
             // pages depend on.
-            wc.StartGetContent(string.Format("https://{0}/loginPage.do", PersonalCab.GetRegionURL(bi.RegionNumber)), s, ref cookies, false);
+            wc.StartGetContent(string.Format("https://{0}/loginPage.do", PersonalCab.GetRegionURL(bi.RegionNumber)), postData, ref cookies, false);
         }
 
         private void AccountStatus(string content)
@@ -61,21 +61,21 @@ namespace braravex.w7p.mtsbalance.classes.beeline
             // each branch posts its own state string and parses a different reply.
             if (PersonalCab.IsPostpaid(content))
             {
-                var p = "_stateParam=Reports.isNoneHierarchy%3Dfalse%3BnodeTypeNs%3Anull.pointLogicalId%3DCR_30%3BbreadCrumbs.breadCrumbDO1%3D0_%3BTree%3AbillRepl.selected%3D0%3BbreadCrumbs.breadCrumbsSize%3D0%3Bmulti-level%3Amenu.pointLogicalId%3D11%3BeCareLocale.currentLocale%3Dru_RU__Russian%3BEntryNodes%3Areplica1.pointLogicalId%3D0%3BhierarchyTree%3AbillRepl.pointLogicalId%3D0%3BCurrencyNS%3Anull.pointLogicalId%3DN%3BTree%3AbillRepl.treeExpandedList%3D4_%3BbackendSource%3Absource.backendsSourceName%3DENS%3Bhierarchies%3AhierarchiesRepl1.pointLogicalId%3D0&_expandStatus=&_navigation_secondaryMenu=billing.payment&_resetBreadCrumbs=true";
+                var postData = "_stateParam=Reports.isNoneHierarchy%3Dfalse%3BnodeTypeNs%3Anull.pointLogicalId%3DCR_30%3BbreadCrumbs.breadCrumbDO1%3D0_%3BTree%3AbillRepl.selected%3D0%3BbreadCrumbs.breadCrumbsSize%3D0%3Bmulti-level%3Amenu.pointLogicalId%3D11%3BeCareLocale.currentLocale%3Dru_RU__Russian%3BEntryNodes%3Areplica1.pointLogicalId%3D0%3BhierarchyTree%3AbillRepl.pointLogicalId%3D0%3BCurrencyNS%3Anull.pointLogicalId%3DN%3BTree%3AbillRepl.treeExpandedList%3D4_%3BbackendSource%3Absource.backendsSourceName%3DENS%3Bhierarchies%3AhierarchiesRepl1.pointLogicalId%3D0&_expandStatus=&_navigation_secondaryMenu=billing.payment&_resetBreadCrumbs=true";
 
                 var wc2 = new WebClientAsync();
                 wc2.UseWindows1251 = true;
                 wc2.OnGetContentComplete += new WebClientAsync.GetContentResult(PostpaidFinancialInfo);
-                wc2.StartGetContent(string.Format("https://{0}/navigateMenu.do", PersonalCab.GetRegionURL(bi.RegionNumber)), p, ref cookies, false);
+                wc2.StartGetContent(string.Format("https://{0}/navigateMenu.do", PersonalCab.GetRegionURL(bi.RegionNumber)), postData, ref cookies, false);
             }
             else
             {
-                var p = "_stateParam=Reports.isNoneHierarchy%3Dfalse%3BnodeTypeNs%3Anull.pointLogicalId%3DCR_30%3BbreadCrumbs.breadCrumbDO1%3D0_%3BhierarchyTree%3AorgRepl.pointLogicalId%3D0%3BUsabilityNS%3Anull.pointLogicalId%3DnewUsability%3BTree%3AbillRepl.selected%3D0%3BeCareLocale.currentLocale%3Dru_RU__Russian%3Bmulti-level%3Amenu.pointLogicalId%3D41%3BbreadCrumbs.breadCrumbsSize%3D1%3BEntryNodes%3Areplica1.pointLogicalId%3D0%3BTree%3AorgRepl.selected%3D0%3BhierarchyTree%3AorgRepl.effectiveDate%3D1323507772050%3BhierarchyTree%3AbillRepl.pointLogicalId%3D0%3BTree%3AorgRepl.treeExpandedList%3D3_%3BTree%3AbillRepl.treeExpandedList%3D4_%3BbackendSource%3Absource.backendsSourceName%3DENS%3Bhierarchies%3AhierarchiesRepl1.pointLogicalId%3D0&_expandStatus=&_navigation_secondaryMenu=PrepaidCTN.prepaidFinancialInfo&_resetBreadCrumbs=true";
+                var postData = "_stateParam=Reports.isNoneHierarchy%3Dfalse%3BnodeTypeNs%3Anull.pointLogicalId%3DCR_30%3BbreadCrumbs.breadCrumbDO1%3D0_%3BhierarchyTree%3AorgRepl.pointLogicalId%3D0%3BUsabilityNS%3Anull.pointLogicalId%3DnewUsability%3BTree%3AbillRepl.selected%3D0%3BeCareLocale.currentLocale%3Dru_RU__Russian%3Bmulti-level%3Amenu.pointLogicalId%3D41%3BbreadCrumbs.breadCrumbsSize%3D1%3BEntryNodes%3Areplica1.pointLogicalId%3D0%3BTree%3AorgRepl.selected%3D0%3BhierarchyTree%3AorgRepl.effectiveDate%3D1323507772050%3BhierarchyTree%3AbillRepl.pointLogicalId%3D0%3BTree%3AorgRepl.treeExpandedList%3D3_%3BTree%3AbillRepl.treeExpandedList%3D4_%3BbackendSource%3Absource.backendsSourceName%3DENS%3Bhierarchies%3AhierarchiesRepl1.pointLogicalId%3D0&_expandStatus=&_navigation_secondaryMenu=PrepaidCTN.prepaidFinancialInfo&_resetBreadCrumbs=true";
 
                 var wc2 = new WebClientAsync();
                 wc2.UseWindows1251 = true;
                 wc2.OnGetContentComplete += new WebClientAsync.GetContentResult(PrepaidFinancialInfo);
-                wc2.StartGetContent(string.Format("https://{0}/VIPLoadPrepaidCtnFinancialInfoAction.do", PersonalCab.GetRegionURL(bi.RegionNumber)), p, ref cookies, false);
+                wc2.StartGetContent(string.Format("https://{0}/VIPLoadPrepaidCtnFinancialInfoAction.do", PersonalCab.GetRegionURL(bi.RegionNumber)), postData, ref cookies, false);
             }     
         }
 
@@ -124,11 +124,9 @@ namespace braravex.w7p.mtsbalance.classes.beeline
             // counter.
             counters.Add(new Counter() { Code = "balance", CounterType = CounterTypeEnum.Balance, CurrentValue = amount, Refreshed = true });
 
-            int main_balance = amount;
-
             OnUpdateComplete(new WebStepsResultArgs(bi, false, string.Empty, string.Empty)
             {
-                Balance = main_balance,
+                Balance = amount,
                 Counters = counters,
                 IsError = false,
                 IsWarning = false,

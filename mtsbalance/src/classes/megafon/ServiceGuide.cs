@@ -77,16 +77,16 @@ namespace braravex.w7p.mtsbalance.classes.megafon
                     {
                         c = new Counter() { Refreshed = true };
                         var codeTry = childNode.Value.Trim();
-                        bool flag = false;
+                        bool isUnique = false;
                         int i = 0;
-                        while (!flag)
+                        while (!isUnique)
                         {
                             // Repeated codes get a suffix. For example, a second "X" becomes
                             // "X_cn0". If that is also taken, it becomes "X_cn0_cn1", because the
                             // suffix is added to the current try.
-                            var some = counters.SingleOrDefault(coun => coun.Code == codeTry);
-                            if (some == null)
-                                flag = true;
+                            var existing = counters.SingleOrDefault(counter => counter.Code == codeTry);
+                            if (existing == null)
+                                isUnique = true;
                             else
                                 codeTry = codeTry + "_cn" + i++;
                         }
@@ -106,15 +106,15 @@ namespace braravex.w7p.mtsbalance.classes.megafon
                             {
                                 case 1:
                                     {
-                                        var sss = childChildNode.Value.Trim().ToLowerInvariant();
+                                        var typeName = childChildNode.Value.Trim().ToLowerInvariant();
 
-                                        if ((sss.Contains("sm") | sss.Contains("смс")))
+                                        if ((typeName.Contains("sm") | typeName.Contains("смс")))
                                             c.CounterType = CounterTypeEnum.SMS;
-                                        else if (sss.Contains("интернет"))
+                                        else if (typeName.Contains("интернет"))
                                             c.CounterType = CounterTypeEnum.Data;
-                                        else if ((sss.Contains("mms")) || sss.Contains("ммс"))
+                                        else if ((typeName.Contains("mms")) || typeName.Contains("ммс"))
                                             c.CounterType = CounterTypeEnum.MMS;
-                                        else if (sss.Contains("связь") | sss.Contains("минут"))
+                                        else if (typeName.Contains("связь") | typeName.Contains("минут"))
                                             c.CounterType = CounterTypeEnum.Minutes;
                                         else
                                             c.CounterType = CounterTypeEnum.Unknown;
@@ -122,8 +122,7 @@ namespace braravex.w7p.mtsbalance.classes.megafon
                                     }
                                 case 3:
                                     {
-                                        var re2 = childChildNode.Value;
-                                        c.CurrentValue = GetCounterValue(re2);
+                                        c.CurrentValue = GetCounterValue(childChildNode.Value);
                                         if (c.CounterType == CounterTypeEnum.Data)
                                             c.CurrentValue = c.CurrentValue / 1024;
                                         break;
@@ -160,12 +159,12 @@ namespace braravex.w7p.mtsbalance.classes.megafon
             return result;
         }
 
-        static void RecursiveExtractor(ref string s, HtmlAbstractor i, ref int lvl)
+        static void RecursiveExtractor(ref string s, HtmlAbstractor node, ref int lvl)
         {
             lvl++;
             // Each tree level adds one more dash. Values are shown only for leaf nodes.
-            s += string.Format("{0}: {1}\r\n", new string('-', lvl) + i.Name, i.GetChildren().Count() == 0 ? i.Value : string.Empty);
-            foreach (var item in i.GetChildren())
+            s += string.Format("{0}: {1}\r\n", new string('-', lvl) + node.Name, node.GetChildren().Count() == 0 ? node.Value : string.Empty);
+            foreach (var item in node.GetChildren())
             {
                 RecursiveExtractor(ref s, item, ref lvl);
             }
@@ -214,17 +213,17 @@ namespace braravex.w7p.mtsbalance.classes.megafon
 
             var nodes = new HtmlAbstractor(doc.DocumentNode).SelectNodes("//div[.=\"Кредитный лимит:\"]/../../td[3]");
 
-            string balance = string.Empty;
+            string limit = string.Empty;
             foreach (var node in nodes)
             {
-                balance = node.Value;
+                limit = node.Value;
             }
             var rg = new Regex(@"-?[0-9][\.,0-9]*", RegexOptions.Compiled | RegexOptions.IgnoreCase);
-            var ma = rg.Match(balance);
-            string balanceText = ma.Success ? ma.Value : string.Empty;
-            if (balanceText != string.Empty)
+            var ma = rg.Match(limit);
+            string limitText = ma.Success ? ma.Value : string.Empty;
+            if (limitText != string.Empty)
             {
-                var value = (int)double.Parse(balanceText.Replace(',', '.'), NumberFormatInfo.InvariantInfo);
+                var value = (int)double.Parse(limitText.Replace(',', '.'), NumberFormatInfo.InvariantInfo);
                 // The limit is always returned as zero or negative. For example, "300" gives -300.
                 if (value > 0)
                     value = -value;
@@ -305,7 +304,7 @@ namespace braravex.w7p.mtsbalance.classes.megafon
         {
             try
             {
-                var doc = XDocument.Parse(content);
+                XDocument.Parse(content);
                 return true;
             }
             catch

@@ -78,12 +78,12 @@ namespace braravex.w7p.mtsbalance.classes.mts
             // named "value".
             Regex re = new Regex(App.AppSettings.BalanceParserString, RegexOptions.IgnoreCase | RegexOptions.Multiline);
             Match m = re.Match(content);
-            var counter = HttpUtility.UrlDecode(m.Success ? m.Groups["value"].Value : string.Empty);
-            if (counter != string.Empty)
+            var balance = HttpUtility.UrlDecode(m.Success ? m.Groups["value"].Value : string.Empty);
+            if (balance != string.Empty)
             {
                 // A decimal comma is turned into a point before parsing with the invariant
                 // culture, and the fraction is dropped, e.g. "123,75" becomes 123.
-                return (int)double.Parse(counter.Replace(',', '.'), CultureInfo.InvariantCulture.NumberFormat);
+                return (int)double.Parse(balance.Replace(',', '.'), CultureInfo.InvariantCulture.NumberFormat);
             }
             // Int32.MinValue means the balance was not found. It is not a real balance.
             return Int32.MinValue;
@@ -94,18 +94,17 @@ namespace braravex.w7p.mtsbalance.classes.mts
             // The greedy ".*" relies on the tariff name and its closing tag being on one line.
             Regex re = new Regex(@"<li>Тарифный план: <strong>(?<value>.*)</strong></li>", RegexOptions.IgnoreCase | RegexOptions.Multiline);
             Match m = re.Match(content);
-            string tarif_name = HttpUtility.UrlDecode(m.Success ? m.Groups["value"].Value : string.Empty).Trim();
-            return tarif_name;
+            return HttpUtility.UrlDecode(m.Success ? m.Groups["value"].Value : string.Empty).Trim();
         }
 
         internal static int ExtractLimit(string content)
         {
             Regex re = new Regex(App.AppSettings.LimitParserString, RegexOptions.IgnoreCase | RegexOptions.Multiline);
             Match m = re.Match(content);
-            var counter = HttpUtility.UrlDecode(m.Success ? m.Groups["value"].Value : string.Empty);
-            if (counter != string.Empty)
+            var limit = HttpUtility.UrlDecode(m.Success ? m.Groups["value"].Value : string.Empty);
+            if (limit != string.Empty)
             {
-                return (int)double.Parse(counter.Replace(',', '.'), CultureInfo.InvariantCulture.NumberFormat);
+                return (int)double.Parse(limit.Replace(',', '.'), CultureInfo.InvariantCulture.NumberFormat);
             }
             // Int32.MinValue means the limit was not found.
             return Int32.MinValue;
@@ -127,8 +126,8 @@ namespace braravex.w7p.mtsbalance.classes.mts
             Match m = regAccountStatus.Match(content);
             accountStatus = HttpUtility.UrlDecode(m.Success ? m.Groups["value"].Value : string.Empty);
             bi.RawValues = accountStatus;
-            int counterscount = GetCountersCount(accountStatus);
-            int allreadyused = 0;
+            int regexpCountersCount = GetCountersCount(accountStatus);
+            int countersFileCountersCount = 0;
 
             // First the per-phone file is tried, which holds only the patterns that matched this
             // number before. If its total no longer equals the number of items, the file is
@@ -139,12 +138,12 @@ namespace braravex.w7p.mtsbalance.classes.mts
                 var myCountersFile = String.Format(ApplicationSettings.MyCountersFilePath, bi.Phone);
                 if (storeFile.FileExists(myCountersFile) == true)
                 {
-                    allreadyused = TranslateCounters(myCountersFile, counters, null, accountStatus);
-                    if (allreadyused != counterscount)
+                    countersFileCountersCount = TranslateCounters(myCountersFile, counters, null, accountStatus);
+                    if (countersFileCountersCount != regexpCountersCount)
                     {
                         storeFile.DeleteFile(myCountersFile);
-                        allreadyused = TranslateCounters(ApplicationSettings.CountersFilePath, counters, myxd, accountStatus);
-                        if (allreadyused == counterscount)
+                        countersFileCountersCount = TranslateCounters(ApplicationSettings.CountersFilePath, counters, myxd, accountStatus);
+                        if (countersFileCountersCount == regexpCountersCount)
                         {
                             CountersFileUpdater.SaveMyCountersFile(myxd, myCountersFile);
                         }
@@ -152,13 +151,13 @@ namespace braravex.w7p.mtsbalance.classes.mts
                 }
                 else
                 {
-                    allreadyused = TranslateCounters(ApplicationSettings.CountersFilePath, counters, myxd, accountStatus);
-                    if (allreadyused == counterscount)
+                    countersFileCountersCount = TranslateCounters(ApplicationSettings.CountersFilePath, counters, myxd, accountStatus);
+                    if (countersFileCountersCount == regexpCountersCount)
                     {
                         CountersFileUpdater.SaveMyCountersFile(myxd, myCountersFile);
                     }
                 }
-                isWarning = (allreadyused == counterscount) ? false : true;
+                isWarning = (countersFileCountersCount == regexpCountersCount) ? false : true;
             }
             return counters;
         }

@@ -83,8 +83,8 @@ namespace braravex.w7p.mtsbalance.classes.mts
                 wc.OnGetContentComplete += new WebClientAsync.GetContentResult(LoggedOff);
                 wc.StartGetContent("https://" + IHelper.GetRegionURL(bi.RegionNumber, false) + "/selfcare/logoff.aspx", null, ref cookies, true);
 
-                bool counterscountisvalid;
-                var counters = IHelper.ExtractCounters(content, bi, out counterscountisvalid);
+                bool isWarning;
+                var counters = IHelper.ExtractCounters(content, bi, out isWarning);
                 int balanceValue = IHelper.ExtractBalance(content);
                 string tarifName = IHelper.ExtractTarifPlan(content);
                 int limit = IHelper.ExtractLimit(content);
@@ -92,9 +92,7 @@ namespace braravex.w7p.mtsbalance.classes.mts
                 // be selected and shown like the other counters.
                 counters.Add(new Counter() { Code = "balance", CounterType = CounterTypeEnum.Balance, CurrentValue = balanceValue, Refreshed = true });
 
-                // The extractor's isWarning flag is passed here as IsWarning, even though the
-                // local variable is named counterscountisvalid.
-                OnUpdateComplete(new WebStepsResultArgs(bi, false, string.Empty, string.Empty) { Counters = counters, Balance = balanceValue, Limit = limit, IsWarning = counterscountisvalid, TarifPlan = tarifName }); 
+                OnUpdateComplete(new WebStepsResultArgs(bi, false, string.Empty, string.Empty) { Counters = counters, Balance = balanceValue, Limit = limit, IsWarning = isWarning, TarifPlan = tarifName }); 
             }
             else
             {
